@@ -1,0 +1,3 @@
+namespace ValvoNix.Connect.Core.Resolution;
+
+public enum ArtifactFetchStatus { Found, NotFound, Failed }

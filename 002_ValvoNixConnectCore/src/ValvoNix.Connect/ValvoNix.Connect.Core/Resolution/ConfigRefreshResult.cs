@@ -1,0 +1,9 @@
+namespace ValvoNix.Connect.Core.Resolution;
+
+public enum ConfigRefreshStatus {
+    Accepted,
+    TrustUpdated,
+    Unchanged,
+    Unavailable,
+    Rejected
+}

@@ -19,4 +19,28 @@ public enum ServiceMode
     /// <summary>Candidate is healthy but cannot serve commerce traffic.</summary>
     [JsonStringEnumMemberName("unavailable")]
     Unavailable,
+
+    /// <summary>Healthy endpoint serving normally.</summary>
+    [JsonStringEnumMemberName("normal")]
+    Normal,
+
+    /// <summary>Endpoint in maintenance: reachable, not ready.</summary>
+    [JsonStringEnumMemberName("maintenance")]
+    Maintenance,
+
+    /// <summary>Endpoint degraded; never selected.</summary>
+    [JsonStringEnumMemberName("degraded")]
+    Degraded,
+
+    /// <summary>Direct exposure serving the API only.</summary>
+    [JsonStringEnumMemberName("api")]
+    Api,
+
+    /// <summary>Direct exposure serving the API and the portal pages.</summary>
+    [JsonStringEnumMemberName("both")]
+    Both,
+
+    /// <summary>Direct exposure serving the portal pages only.</summary>
+    [JsonStringEnumMemberName("portal-pages")]
+    PortalPages,
 }

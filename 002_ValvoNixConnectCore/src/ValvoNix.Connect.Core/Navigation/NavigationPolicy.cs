@@ -188,3 +188,17 @@ public static class NavigationPolicy
 
     static readonly NavigationDecision Blocked = new(NavigationVerdict.Block);
 }
+
+public enum NavigationVerdict {
+    Allow,
+    AllowOffOrigin,
+    Reroute,
+    RedirectRequest,
+    OpenExternal,
+    Block,
+    AuthCallback
+}
+
+public sealed record NavigationDecision(NavigationVerdict Verdict, Uri? Target = null);
+
+public sealed record PendingAuthorization(Uri Callback, string State, string Origin);

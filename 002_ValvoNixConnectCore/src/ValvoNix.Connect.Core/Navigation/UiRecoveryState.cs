@@ -32,9 +32,9 @@ public static class ShellViewState
     /// or while the resolver is blocked or offline.
     public static ShellLayout Layout(ResolverDecision? decision, long? failedAtGeneration, bool rendererBlocked)
         => new(
-            HideDestination: decision?.Destination is null || failedAtGeneration is not null || rendererBlocked,
-            RendererBlocked: rendererBlocked || decision is null ||
-                             decision.Status is ResolverStatus.Blocked or ResolverStatus.OfflineRecovery);
+            Covered: decision?.Destination is null || failedAtGeneration is not null || rendererBlocked,
+            Recovery: rendererBlocked || decision is null ||
+                             decision.Status is ResolverStatus.SecurityBlocked or ResolverStatus.OfflineRecovery);
 
     public static StartupStage Stage(ResolverStatus status) => status switch
     {
@@ -54,10 +54,10 @@ public static class ShellViewState
                 ? RecoveryNotice.Offline
                 : decision.BlockReason switch
                 {
-                    FailureReason.IntegrityExpired => RecoveryNotice.BlockedExpired,
-                    FailureReason.ClockInvalid or FailureReason.ClockUnavailable => RecoveryNotice.BlockedClock,
-                    FailureReason.IntegrityCorrupt => RecoveryNotice.BlockedCorrupt,
-                    FailureReason.IntegrityVersion => RecoveryNotice.BlockedVersion,
+                    FailureReason.ConfigExpired => RecoveryNotice.BlockedExpired,
+                    FailureReason.SystemClockSuspect or FailureReason.ClockSuspect => RecoveryNotice.BlockedClock,
+                    FailureReason.RootChainInvalid => RecoveryNotice.BlockedCorrupt,
+                    FailureReason.UnsupportedAppVersion => RecoveryNotice.BlockedVersion,
                     _ => RecoveryNotice.Blocked
                 };
 
@@ -65,8 +65,8 @@ public static class ShellViewState
         => new(
             Retry: decision is not null,
             Import: decision is not null && !rendererBlocked,
-            Reset: decision?.BlockReason == FailureReason.IntegrityCorrupt,
-            Update: decision?.BlockReason == FailureReason.IntegrityVersion);
+            Reset: decision?.BlockReason == FailureReason.RootChainInvalid,
+            Update: decision?.BlockReason == FailureReason.UnsupportedAppVersion);
 }
 
 /// Subresource failures are accounted per loaded document: a SPA fans out dozens

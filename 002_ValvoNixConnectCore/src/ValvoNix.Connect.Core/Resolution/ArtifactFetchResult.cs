@@ -30,3 +30,5 @@ public sealed class ArtifactFetchResult
         return new ArtifactFetchResult(ArtifactFetchStatus.Failed, default);
     }
 }
+
+public enum ArtifactFetchStatus { Found, NotFound, Failed }

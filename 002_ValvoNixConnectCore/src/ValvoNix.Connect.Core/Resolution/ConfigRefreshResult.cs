@@ -7,3 +7,11 @@ public sealed record ConfigRefreshResult(
     ConfigRefreshStatus Status,
     LoadedTrustState State,
     FailureReason? Failure);
+
+public enum ConfigRefreshStatus {
+    Accepted,
+    TrustUpdated,
+    Unchanged,
+    Unavailable,
+    Rejected
+}

@@ -119,7 +119,7 @@ public sealed class EndpointProber(IEndpointProbe probe, TimeProvider timeProvid
         probeObserved?.Invoke(endpoint.Id,result.Outcome);
         if (!result.IsHealthy && result.Outcome!=ProbeOutcome.Cancelled)
             diagnostics?.Invoke(new(ResolverOperation.ProbeEndpoint,result.Outcome is ProbeOutcome.Timeout or ProbeOutcome.NetworkError or ProbeOutcome.TlsFailure
-                ?ResolverDiagnosticKind.Transient:ResolverDiagnosticKind.Integration,
+                ?ResolverDiagnosticKind.TransportFailure:ResolverDiagnosticKind.Rejected,
                 result.HealthFailure,endpoint.Id,result.Outcome));
         return result;
     }

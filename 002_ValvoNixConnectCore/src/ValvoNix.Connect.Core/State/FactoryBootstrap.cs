@@ -57,7 +57,7 @@ public sealed record FactoryBootstrap(
                 ValvoNix.Connect.Contracts.Serialization.ContractsJsonContext.Default.RootPolicy);
         if (!generic.IsAccepted)
             return Reject(generic.Failure!.Value);
-        VerificationResult<VerifiedRootPolicy> verifiedPolicy =
+        VerificationResult<Contracts.Trust.RootPolicy> verifiedPolicy =
             StructuralValidator.Validate(generic.Value!);
         if (!verifiedPolicy.IsAccepted)
             return Reject(verifiedPolicy.Failure!.Value);

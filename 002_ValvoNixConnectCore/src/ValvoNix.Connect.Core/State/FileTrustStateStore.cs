@@ -147,7 +147,7 @@ public sealed class FileTrustStateStore : IConfigStore, IDisposable
             FormatVersion = 1,
             RootTransitions = [],
             AcceptedConfig = null,
-            HighWaterMark = new() { ConfigEpoch = _factory.FloorEpoch, ConfigVersion = _factory.FloorVersion },
+            HighWaterMark = new() { ConfigEpoch = _factory.FloorEpoch, ConfigVersion = _factory.FloorVersion, SigningInputSha256 = null },
             LastWorkingEndpoint = null,
             LastTrustedTime = ConfigAdmission.ToWholeUtcSecond(factoryChain.LastRootIssuedAt)
         };

@@ -106,14 +106,13 @@ public sealed class RecoveryImporter
         }
 
         var extendedChain = chain.Transitions.Count > heldTransitions;
-        var state = priorState with { };
-        if (extendedChain)
+        var state = !extendedChain ? priorState : priorState with
         {
             // The pinned time is max(observed, newest authenticated root wall time).
-            state.RootTransitions = [.. chain.Transitions.Select(transition => transition.Artifact)];
-            state.LastTrustedTime = ConfigAdmission.ToWholeUtcSecond(
-                chain.LastRootIssuedAt > priorState.LastTrustedTime ? chain.LastRootIssuedAt : priorState.LastTrustedTime);
-        }
+            RootTransitions = [.. chain.Transitions.Select(transition => transition.Artifact)],
+            LastTrustedTime = ConfigAdmission.ToWholeUtcSecond(
+                chain.LastRootIssuedAt > priorState.LastTrustedTime ? chain.LastRootIssuedAt : priorState.LastTrustedTime)
+        };
 
         var networkFailure = _timeEvaluator.GetNetworkFailure(state, chain, verified.Value);
         if (networkFailure is not null)
@@ -131,11 +130,11 @@ public sealed class RecoveryImporter
         var imported = LoadedTrustState.Create(admitted.Value.State, chain, verified.Value);
         if (!admitted.Value.RequiresCommit && !extendedChain)
         {
-            return new RecoveryImportResult(RecoveryImportStatus.Current, imported);
+            return new RecoveryImportResult(RecoveryImportStatus.AlreadyCurrent, imported, null);
         }
 
         var committed = await _store.CommitAsync(admitted.Value.State, cancellationToken).ConfigureAwait(false);
-        return new RecoveryImportResult(committed ? RecoveryImportStatus.Imported : RecoveryImportStatus.Stale, committed ? imported : null);
+        return new RecoveryImportResult(committed ? RecoveryImportStatus.Imported : RecoveryImportStatus.NotStored, committed ? imported : null, null);
     }
 
     private async ValueTask<VerificationResult<RootChain>> ExtendAsync(

@@ -31,6 +31,14 @@ public enum ConfigProfile
     /// <summary>Managed profile root.</summary>
     [JsonStringEnumMemberName("managed")]
     Managed,
+
+    /// <summary>Public profile, reached only through public sources.</summary>
+    [JsonStringEnumMemberName("public")]
+    Public,
+
+    /// <summary>Production profile; development endpoints and sources are refused.</summary>
+    [JsonStringEnumMemberName("production")]
+    Production,
 }
 
 /// <summary>
@@ -50,6 +58,18 @@ public enum EndpointClass
     /// <summary>Preview/sandbox intranet endpoint.</summary>
     [JsonStringEnumMemberName("intranet")]
     Intranet,
+
+    /// <summary>Development endpoint, refused in production.</summary>
+    [JsonStringEnumMemberName("development")]
+    Development,
+
+    /// <summary>Managed-network endpoint.</summary>
+    [JsonStringEnumMemberName("managed")]
+    Managed,
+
+    /// <summary>Main configuration host, never DNS-filtered.</summary>
+    [JsonStringEnumMemberName("configuration-main")]
+    ConfigurationMain,
 }
 
 /// <summary>
@@ -65,6 +85,14 @@ public enum NetworkScope
     /// <summary>Intranet or VPN-only origin.</summary>
     [JsonStringEnumMemberName("managed")]
     Managed,
+
+    /// <summary>Development-only source, refused in production.</summary>
+    [JsonStringEnumMemberName("development")]
+    Development,
+
+    /// <summary>Private-network source, refused in the public profile.</summary>
+    [JsonStringEnumMemberName("private")]
+    Private,
 }
 
 /// <summary>

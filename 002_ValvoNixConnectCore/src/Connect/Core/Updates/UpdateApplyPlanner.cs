@@ -1,5 +1,4 @@
 using ValvoNix.Connect.Contracts.Config;
-using ValvoNix.Connect.Contracts.Lifecycle;
 using ValvoNix.Connect.Contracts.Notices;
 using ValvoNix.Connect.Contracts.Updates;
 

@@ -90,7 +90,6 @@ public static class AndroidWebViewRules
     private static bool IsNetworkFailure(AndroidLoadError? error)
     {
         return error is AndroidLoadError.Timeout or AndroidLoadError.HostLookup
-            or AndroidLoadError.Connect or AndroidLoadError.FailedSslHandshake
-            or AndroidLoadError.Proxy;
+            or AndroidLoadError.Connect or AndroidLoadError.FailedSslHandshake;
     }
 }

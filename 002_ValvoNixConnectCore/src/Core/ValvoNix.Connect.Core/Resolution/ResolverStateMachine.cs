@@ -38,7 +38,7 @@ public static class ResolverStateMachine
 
         return (decision.Status, resolverEvent.Kind) switch
         {
-            (ResolverStatus.Start, ResolverEventKind.Started) =>
+            (ResolverStatus.Start, ResolverEventKind.Launched) =>
                 Accept(decision, decision with { Status = ResolverStatus.LoadTrustAndCache },
                     ResolverEffect.LoadTrustState),
             (ResolverStatus.LoadTrustAndCache, ResolverEventKind.TrustLoaded) =>
@@ -105,9 +105,9 @@ public static class ResolverStateMachine
                     : Accept(decision, decision with { Status = ResolverStatus.RefreshConfig },
                         ResolverEffect.FetchConfig),
             (ResolverStatus.SecurityBlocked, ResolverEventKind.RefreshDue) when
-                decision.BlockReason is FailureReason.KeyRetired or FailureReason.AppTooOld
-                    or FailureReason.RestrictedDevice or FailureReason.PolicyIncompatible
-                    or FailureReason.ConfigExpired or FailureReason.TrustExpired =>
+                decision.BlockReason is FailureReason.RootExpired or FailureReason.UnsupportedAppVersion
+                    or FailureReason.PolicyFloor or FailureReason.ConfigNotYetValid
+                    or FailureReason.ConfigExpired or FailureReason.SystemClockSuspect =>
                 Accept(decision, decision with { Status = ResolverStatus.RefreshConfig },
                     ResolverEffect.FetchConfig),
             (ResolverStatus.ReadyFull or ResolverStatus.ReadyReadOnly or ResolverStatus.AuthUnavailable,
@@ -174,7 +174,7 @@ public static class ResolverStateMachine
         var accepted = advances
             ? next with { Generation = previous.Generation + 1 }
             : next;
-        return new ResolverTransition(accepted, [..effects]);
+        return new ResolverTransition(accepted, [..effects], null);
     }
 
     private static ResolverTransition Reject(ResolverDecision decision, TransitionRejection rejection) =>

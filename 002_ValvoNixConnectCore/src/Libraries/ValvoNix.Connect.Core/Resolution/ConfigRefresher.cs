@@ -1,9 +1,5 @@
-using ValvoNix.Connect.Contracts.Artifacts;
-using ValvoNix.Connect.Contracts.Canon;
 using ValvoNix.Connect.Contracts.Config;
 using ValvoNix.Connect.Contracts.Errors;
-using ValvoNix.Connect.Contracts.Keys;
-using ValvoNix.Connect.Contracts.Roots;
 using ValvoNix.Connect.Core.State;
 using ValvoNix.Connect.Core.Trust;
 using ValvoNix.Connect.Core.Validation;
@@ -94,7 +90,7 @@ public sealed partial class ConfigRefresher
                     // already completed within that deadline.
                     break;
                 }
-                await Task.WhenAll(pending).ConfigureAwait(
+                await ((Task)Task.WhenAll(pending)).ConfigureAwait(
                     ConfigureAwaitOptions.SuppressThrowing);
                 cancellationToken.ThrowIfCancellationRequested();
                 break;
@@ -174,11 +170,12 @@ public sealed partial class ConfigRefresher
         }
         return committed
             ? new ConfigRefreshResult(
-                ConfigRefreshStatus.Updated,
+                ConfigRefreshStatus.Accepted,
                 LoadedTrustState.Create(
                     admission.Value.State,
                     candidate.Chain,
-                    candidate.Verified))
+                    candidate.Verified),
+                null)
             : new ConfigRefreshResult(
                 ConfigRefreshStatus.Unavailable,
                 current,
@@ -388,7 +385,7 @@ public sealed partial class ConfigRefresher
         // Preserve any best-effort root evidence discovered while searching
         // for this artifact, even if the verified config itself is rejected.
         return rootCommit.Status == ConfigRefreshStatus.TrustUpdated &&
-            result.Status != ConfigRefreshStatus.Updated
+            result.Status != ConfigRefreshStatus.Accepted
             ? result with
             {
                 Status = ConfigRefreshStatus.TrustUpdated,
@@ -483,7 +480,7 @@ public sealed partial class ConfigRefresher
                 candidate.Verified.Config.ConfigVersion ==
                     best.Verified.Config.ConfigVersion &&
                 !candidate.Verified.SigningInputSha256.AsSpan()
-                    .SequenceEqual(best.Verified.SigningInputSha256)))
+                    .SequenceEqual(best.Verified.SigningInputSha256.AsSpan())))
         {
             return new ConfigFetchResult(
                 null,

@@ -33,8 +33,8 @@ public static class ContentDiagnostics
         ArgumentException.ThrowIfNullOrEmpty(selectedOrigin);
         return NavigationPolicy.Evaluate(
             url,
-            new(selectedOrigin, PortalSignedIn: false, PendingAuthorization: null,
-                FinancialContext: false, ShowBrokers: false, SigningOut: false, terminalOrigins)) switch
+            new(selectedOrigin, IsUserGesture: false, PendingAuthorization: null,
+                TerminalOrigins: terminalOrigins)) switch
         {
             { Verdict: NavigationVerdict.Allow } => ContentHost.SelectedOrigin,
             { Verdict: NavigationVerdict.Reroute or NavigationVerdict.RedirectRequest } => ContentHost.CompanyDomain,
@@ -45,7 +45,7 @@ public static class ContentDiagnostics
 
     /// <summary>
     /// Maps Chromium's stable net error names. Any other <c>net::ERR_</c> code is
-    /// <see cref="ContentFailure.Rejected"/>; anything else is <see cref="ContentFailure.Unknown"/>.
+    /// <see cref="ContentFailure.Transport"/>; anything else is <see cref="ContentFailure.Unknown"/>.
     /// </summary>
     public static ContentFailure ClassifyChromiumError(string chromiumError) => chromiumError switch
     {
@@ -60,7 +60,7 @@ public static class ContentDiagnostics
             or "net::ERR_BLOCKED_BY_RESPONSE" or "net::ERR_BLOCKED_BY_CSP" => ContentFailure.Blocked,
         null or "" => ContentFailure.Unknown,
         _ => chromiumError.StartsWith("net::ERR_", StringComparison.Ordinal)
-            ? ContentFailure.Rejected
+            ? ContentFailure.Transport
             : ContentFailure.Unknown,
     };
 }

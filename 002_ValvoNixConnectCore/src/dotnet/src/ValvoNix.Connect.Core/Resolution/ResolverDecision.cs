@@ -1,5 +1,4 @@
 using ValvoNix.Connect.Contracts.Errors;
-using ValvoNix.Connect.Core.Crypto;
 
 namespace ValvoNix.Connect.Core.Resolution;
 

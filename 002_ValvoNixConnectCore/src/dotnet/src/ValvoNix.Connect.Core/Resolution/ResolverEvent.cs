@@ -1,6 +1,5 @@
 using ValvoNix.Connect.Contracts.Config;
 using ValvoNix.Connect.Contracts.Errors;
-using ValvoNix.Connect.Core.Crypto;
 
 namespace ValvoNix.Connect.Core.Resolution;
 
@@ -109,4 +108,22 @@ public sealed record ResolverEvent
 
     /// <summary>Creates a timer event for periodic endpoint checks.</summary>
     public static ResolverEvent ProbeDue() => new(ResolverEventKind.ProbeDue);
+}
+
+public enum ResolverEventKind {
+    Launched,
+    TrustLoaded,
+    ConfigFetched,
+    ConfigAccepted,
+    ConfigUnavailable,
+    CandidateSelected,
+    NoCandidate,
+    CurrentEndpointReady,
+    EndpointSuspect,
+    FailoverRequired,
+    SecurityViolation,
+    Resumed,
+    NetworkChanged,
+    RefreshDue,
+    ProbeDue
 }

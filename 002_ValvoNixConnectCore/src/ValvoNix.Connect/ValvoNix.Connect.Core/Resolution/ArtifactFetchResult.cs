@@ -1,3 +1,0 @@
-namespace ValvoNix.Connect.Core.Resolution;
-
-public enum ArtifactFetchStatus { Found, NotFound, Failed }

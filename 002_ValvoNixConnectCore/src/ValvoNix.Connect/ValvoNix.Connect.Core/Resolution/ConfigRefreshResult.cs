@@ -1,9 +1,0 @@
-namespace ValvoNix.Connect.Core.Resolution;
-
-public enum ConfigRefreshStatus {
-    Accepted,
-    TrustUpdated,
-    Unchanged,
-    Unavailable,
-    Rejected
-}

@@ -81,7 +81,7 @@ public sealed class CandidateSelector(
             if (result.IsHealthy && timeProvider.GetElapsedTime(roundStarted, completedAt) <= roundBudget)
             {
                 var mode = context.AuthorizedMode == ServiceMode.ReadOnly ||
-                    result.Healthy.Ceiling == ServiceMode.ReadOnly
+                    result.Healthy.Ceiling is ServiceMode.ReadOnly or ServiceMode.Maintenance
                         ? ServiceMode.ReadOnly
                         : ServiceMode.Full;
                 healthy.Add(new SelectedEndpoint(

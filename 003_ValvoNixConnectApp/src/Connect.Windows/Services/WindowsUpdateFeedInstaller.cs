@@ -34,12 +34,12 @@ internal sealed class WindowsUpdateFeedInstaller(AppPackageDownloader downloader
                 {
                     return AppUpdateResult.Failed;
                 }
-                if (version <= installedVersion) return AppUpdateResult.UpToDate;
+                if (version <= installedVersion) return AppUpdateResult.NoNewerPackage;
                 // The offered version must not fall below the given minimum.
                 if (version < minimumOffered) return AppUpdateResult.Failed;
                 cancellationToken.ThrowIfCancellationRequested();
                 return await launchFile(path).ConfigureAwait(true)
-                    ? AppUpdateResult.Opened : AppUpdateResult.Failed;
+                    ? AppUpdateResult.Started : AppUpdateResult.Failed;
             }
             catch (Exception ex) when (ex is XmlException or IOException
                 or InvalidOperationException or System.Runtime.InteropServices.COMException)
@@ -47,7 +47,7 @@ internal sealed class WindowsUpdateFeedInstaller(AppPackageDownloader downloader
                 return AppUpdateResult.Failed;
             }
         }
-        catch (OperationCanceledException) { return AppUpdateResult.Cancelled; }
+        catch (OperationCanceledException) { return AppUpdateResult.Failed; }
         catch (IOException) { return AppUpdateResult.Failed; }
         catch (UnauthorizedAccessException) { return AppUpdateResult.Failed; }
     }

@@ -2,20 +2,11 @@ using ValvoNix.Connect.Contracts.Config;
 using ValvoNix.Connect.Contracts.Updates;
 using ValvoNix.Connect.Core.Resolution;
 using ValvoNix.Connect.Core.Updates;
-using Foundation;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using ValvoNix.Connect.App.Runtime;
 
 namespace ValvoNix.Connect.App.Services;
-
-internal static class AppDataLocation
-{
-    internal static string Root =>
-        Path.Join(
-            NSFileManager.DefaultManager.GetUrls(NSSearchPathDirectory.ApplicationSupportDirectory, NSSearchPathDomain.User)[0].Path
-                ?? throw new IOException("The Application Support folder is unavailable."),
-            AppInfo.Current.PackageName);
-}
 
 public readonly record struct UpdateDownloadProgress(long Received, long Total);
 
@@ -118,7 +109,7 @@ public sealed class AppUpdater
                 ? await OpenWindowsFeedsAsync(sources, windowsChannel, trust, progress, cancellationToken)
                 : AppUpdateResult.Failed;
         }
-        if (!CanRequestInstall()) return AppUpdateResult.PermissionRequired;
+        if (!CanRequestInstall()) return AppUpdateResult.PermissionNeeded;
         var package = await FindPackageAsync(sources, trust, "android", cancellationToken);
         var directory = Path.Join(FileSystem.CacheDirectory, "updates");
         Directory.CreateDirectory(directory);

@@ -107,8 +107,10 @@ public sealed class ResolverRuntimeFactory
                 _probe,
                 _time,
                 settings.Context.AppId,
-                diagnosticSink: diagnostics,
-                observer: probeObserved,
+                HealthResponseEvaluator.HealthSchemaVersion,
+                HealthResponseEvaluator.ApiContractVersion,
+                diagnostics: diagnostics,
+                probeObserved: probeObserved,
                 resolveHost: _resolveHost);
             var refresher = new ConfigRefresher(
                 _transports,

@@ -1,5 +1,4 @@
 using System.Globalization;
-using ValvoNix.Connect.Contracts.Semantics;
 
 namespace ValvoNix.Connect.App.Services;
 

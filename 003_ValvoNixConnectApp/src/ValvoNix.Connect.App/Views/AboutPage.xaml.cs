@@ -78,7 +78,7 @@ public partial class AboutPage : ContentPage
         }
         StatusLabel.Text = result.Kind switch
         {
-            NewerVersionKind.Offered => string.Format(
+            NewerVersionKind.Available => string.Format(
                 System.Globalization.CultureInfo.InvariantCulture, AvailableFormat, result.Version.ToString()),
             NewerVersionKind.Recommended => ValvoNix.Connect.App.Resources.Strings.AppStrings.AboutUpdateRecommended,
             _ => ValvoNix.Connect.App.Resources.Strings.AppStrings.AboutNoNewer,

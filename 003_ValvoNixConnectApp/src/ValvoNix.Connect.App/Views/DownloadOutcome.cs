@@ -10,9 +10,9 @@ public sealed record DownloadOutcome(DownloadStatus Status, string? FileName = n
   /// <summary>The outcome for a verdict on a download response; null when the response is allowed.</summary>
   internal static DownloadOutcome? Rejected(DownloadResponseVerdict verdict) => verdict switch
   {
-    DownloadResponseVerdict.Allow => null,
-    DownloadResponseVerdict.RejectContentType => new DownloadOutcome(DownloadStatus.Refused, Reason: DownloadRefusal.ContentType),
-    DownloadResponseVerdict.RejectTooLarge => new DownloadOutcome(DownloadStatus.TooLarge),
+    DownloadResponseVerdict.Accept => null,
+    DownloadResponseVerdict.RefusedContentType => new DownloadOutcome(DownloadStatus.Refused, Reason: DownloadRefusal.ContentType),
+    DownloadResponseVerdict.TooLarge => new DownloadOutcome(DownloadStatus.TooLarge),
     _ => new DownloadOutcome(DownloadStatus.Failed),
   };
 }

@@ -6,6 +6,7 @@ using ValvoNix.Connect.Contracts.Config;
 using ValvoNix.Connect.Core.Navigation;
 using ValvoNix.Connect.Core.Resolution;
 using Microsoft.Maui.Controls;
+using ValvoNix.Connect.App.Runtime;
 
 namespace ValvoNix.Connect.App.Views;
 

@@ -35,7 +35,7 @@ internal sealed class UpdateManifestClient(Func<Uri, IConfigTransport> transport
             var result = AppNoticeVerifier.Verify(artifact.Span, verified.Chain,
                 verified.Context, timeProvider.GetUtcNow());
             if (!result.IsAccepted)
-                return (null, result.Failure == Contracts.Errors.FailureReason.TrustState);
+                return (null, result.Failure == Contracts.Errors.FailureReason.ClockUsable);
             return (AppNotices.Applies(result.Value!, platform, verified.Context.InstalledAppVersion) &&
                 AppNotices.IsCurrent(result.Value!, verified.ActiveConfig?.ConfigEpoch)
                     ? result.Value
@@ -89,8 +89,8 @@ internal sealed class UpdateManifestClient(Func<Uri, IConfigTransport> transport
         try
         {
             var result = await transports(source).FetchAsync(path, linked.Token).ConfigureAwait(false);
-            return (result.Status == ArtifactFetchStatus.Succeeded ? result.Artifact : default(ReadOnlyMemory<byte>?),
-                result.Status != ArtifactFetchStatus.TimedOut);
+            return (result.Status == ArtifactFetchStatus.Found ? result.Artifact : default(ReadOnlyMemory<byte>?),
+                result.Status != ArtifactFetchStatus.Failed);
         }
         // A caller cancellation is still honored; a per-source deadline is only one failed distributor reply.
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)

@@ -124,7 +124,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
     {
         return _host is null
             ? Task.FromResult(new RecoveryImportResult(
-                RecoveryImportStatus.LocalPersistenceFailed, null, StartupFailure))
+                RecoveryImportStatus.NotStored, null, StartupFailure))
             : RunOwnedWhenStartedAsync(
                 token => _host.ImportRecoveryAsync(file, token),
                 cancellationToken);
@@ -285,7 +285,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
     private async Task RunAfterAsync(
         Task previous, ResolverHost host, OperationLifetime foreground)
     {
-        try { await previous.ConfigureAwait(false); await host.RunAsync().ConfigureAwait(false); }
+        try { await previous.ConfigureAwait(false); await host.RunAsync(foreground.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
         // ADR-0008 §12 / ADR-0011 §11.2: the one place an unexpected fault is known.
         catch (Exception) { LogResolverStopped(_logger); }

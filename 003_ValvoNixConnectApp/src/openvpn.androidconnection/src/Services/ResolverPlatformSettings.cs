@@ -19,7 +19,7 @@ static class ResolverPlatformSettings
     if (!bootstrap.IsAccepted)
       return ResolverRuntimeStartup.Blocked(bootstrap.Failure!.Value);
     if (bootstrap.Value.AppId != Microsoft.Maui.ApplicationModel.AppInfo.Current.PackageName)
-      return ResolverRuntimeStartup.Blocked(FailureReason.AppIdentityRejected);
+      return ResolverRuntimeStartup.Blocked(FailureReason.WrongApp);
     var authProfiles = FactoryBootstrapResource.LoadAuthProfiles(bootstrap.Value);
     if (!authProfiles.IsAccepted)
       return ResolverRuntimeStartup.Blocked(authProfiles.Failure!.Value);
@@ -27,7 +27,7 @@ static class ResolverPlatformSettings
     if (!deployment.IsAccepted)
       return ResolverRuntimeStartup.Blocked(deployment.Failure!.Value);
     if (FactoryBootstrapResource.LoadConfigAssets() == null)
-      return ResolverRuntimeStartup.Blocked(FailureReason.Corruption);
+      return ResolverRuntimeStartup.Blocked(FailureReason.CorruptedState);
     var lastCheck = Preferences.Default.Get(LastRootCheckKey, 0L);
     var installSeed = Preferences.Default.Get(InstallSeedKey, -1);
     if (installSeed < 0)

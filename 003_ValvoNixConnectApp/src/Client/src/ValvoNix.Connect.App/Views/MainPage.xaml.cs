@@ -272,7 +272,7 @@ public partial class MainPage : ContentPage, IDisposable
     {
         if (_updateOffered || _updating || !AppUpdater.IsSupported || decision is null ||
             AppUpdate.Evaluate(InstalledVersion, _resolver.ActiveConfig, decision.BlockReason) !=
-                AppUpdateKind.Available)
+                AppUpdateKind.Recommended)
             return;
         _updateOffered = true;
         _updateChoice = new();
@@ -282,7 +282,7 @@ public partial class MainPage : ContentPage, IDisposable
         if (accepted && !_windowClosed)
         {
             var result = await UpdateAsync();
-            _updateOffered = result is not AppUpdateResult.PermissionRequired;
+            _updateOffered = result is not AppUpdateResult.PermissionNeeded;
         }
         else
         {
@@ -319,9 +319,9 @@ public partial class MainPage : ContentPage, IDisposable
                 progress, cancellationToken);
             ShowUpdateOverlay(result switch
             {
-                AppUpdateResult.Launched => null,
-                AppUpdateResult.PermissionRequired => AppStrings.UpdatePermission,
-                AppUpdateResult.AlreadyCurrent => AppStrings.UpdateNotNewer,
+                AppUpdateResult.Started => null,
+                AppUpdateResult.PermissionNeeded => AppStrings.UpdatePermission,
+                AppUpdateResult.NoNewerPackage => AppStrings.UpdateNotNewer,
                 _ => AppStrings.UpdateFailed
             });
             return result;

@@ -89,10 +89,10 @@ public sealed class StubServer : IAsyncDisposable
         return server;
     }
 
-    /// <summary>Publishes <paramref name="artifact"/> at <paramref name="path"/> on both config sources.</summary>
-    public void Publish(string path, byte[] artifact)
+    /// <summary>Publishes <paramref name="artifact"/> at <paramref name="path"/> on both config sources, or on one.</summary>
+    public void Publish(string path, byte[] artifact, Uri? only = null)
     {
-        foreach (Uri source in new[] { SourceA, SourceB }) _files[(source.Host, path)] = artifact;
+        foreach (Uri source in only is null ? [SourceA, SourceB] : new[] { only }) _files[(source.Host, path)] = artifact;
     }
 
     public void PublishConfig(byte[] artifact) => Publish(SourceA.AbsolutePath, artifact);

@@ -12,11 +12,11 @@ public partial class SupportReportPage : ContentPage
 
     private static readonly SupportReportCategory[] Categories =
     [
-        SupportReportCategory.ConnectionProblem,
-        SupportReportCategory.SignInProblem,
-        SupportReportCategory.PageProblem,
-        SupportReportCategory.NavigationProblem,
-        SupportReportCategory.UpdateProblem,
+        SupportReportCategory.Connection,
+        SupportReportCategory.SignIn,
+        SupportReportCategory.PageDisplay,
+        SupportReportCategory.Navigation,
+        SupportReportCategory.Update,
         SupportReportCategory.Other
     ];
 

@@ -5,6 +5,7 @@
 // - the portal endpoints (eu/asia.valvonix.example): GET /health answers an AppHealthResponse from its settings;
 // - the support endpoint (support.valvonix.example): POST /v1/reports validates a report and answers a receipt,
 //   409 for a report id it already has, 400 for an invalid one;
+// - the update downloads (downloads.valvonix.example): packages of known size and SHA-256, Windows feeds;
 // - the usage-statistics origin (stats.valvonix.example): takes the posts the app sends.
 // CreateHandler gives the HttpMessageHandler that a client on this machine uses to reach it.
 using System.Collections.Concurrent;
@@ -23,10 +24,14 @@ using Microsoft.Extensions.Logging;
 using ValvoNix.Connect.Contracts;
 using ValvoNix.Connect.Contracts.Config;
 using ValvoNix.Connect.Contracts.Health;
+using ValvoNix.Connect.Contracts.Notices;
 using ValvoNix.Connect.Contracts.Serialization;
 using ValvoNix.Connect.Contracts.Support;
 using ValvoNix.Connect.Contracts.Trust;
+using ValvoNix.Connect.Contracts.Updates;
+using ValvoNix.Connect.Core.Notices;
 using ValvoNix.Connect.Core.Support;
+using ValvoNix.Connect.Core.Updates;
 
 namespace ValvoNix.Connect.Stubs;
 
@@ -39,6 +44,9 @@ public sealed class StubServer : IAsyncDisposable
     public static readonly Uri SourceB = new($"https://config-b.{Domain}/connect/config.jws");
     public static readonly Uri ReportsEndpoint = new($"https://support.{Domain}/v1/reports");
     public static readonly Uri StatsOrigin = new($"https://stats.{Domain}");
+    public static readonly Uri PackageUrl = new($"https://downloads.{Domain}/connect/valvonix-connect-2.0.0.apk");
+    /// <summary>The Android package the stand-in's manifest offers.</summary>
+    public static readonly byte[] Package = [.. Enumerable.Range(0, 4096).Select(index => (byte)(index * 7))];
     /// <summary>When the factory root the app is built with was issued.</summary>
     public static readonly DateTimeOffset FactoryIssuedAt = new(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
 
@@ -85,9 +93,46 @@ public sealed class StubServer : IAsyncDisposable
         var server = new StubServer(app, certificate);
         app.Run(server.HandleAsync);
         await app.StartAsync().ConfigureAwait(false);
-        server.PublishConfig(Signer.Config(Config(1, DateTimeOffset.UtcNow), SignerKey));
+        DateTimeOffset now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        server.PublishConfig(Signer.Config(Config(1, now), SignerKey));
+        server.Publish(AppUpdate.ManifestPath(ConfigChannel.Production), Signer.Manifest(Manifest(now), SignerKey));
+        server.Publish(AppNotices.Path(ConfigChannel.Production), Signer.Notice(Notice(now), SignerKey));
+        server.Serve(PackageUrl, Package);
         return server;
     }
+
+    /// <summary>The update manifest of the channel: a newer Android package and a Windows feed.</summary>
+    public static UpdateManifest Manifest(DateTimeOffset now) => new()
+    {
+        SchemaVersion = 1, AppId = Documents.AppId, Channel = ConfigChannel.Production, ConfigEpoch = 1,
+        IssuedAt = now, ExpiresAt = now.AddDays(30),
+        Packages =
+        [
+            new UpdatePackage
+            {
+                Platform = UpdatePlatforms.Android, Version = new AppVersion(2, 0, 0), Bytes = Package.Length,
+                Sha256 = Convert.ToHexStringLower(SHA256.HashData(Package)), Urls = [PackageUrl],
+            },
+            new UpdatePackage
+            {
+                Platform = UpdatePlatforms.WindowsX64, Version = new AppVersion(2, 0, 0),
+                Urls = [new Uri($"https://downloads.{Domain}/connect/valvonix-connect.appinstaller")],
+            },
+        ],
+    };
+
+    /// <summary>The notice of the channel, in English and Persian, with an action under the endpoint's origin.</summary>
+    public static AppNotice Notice(DateTimeOffset now) => new()
+    {
+        SchemaVersion = 1, AppId = Documents.AppId, Channel = ConfigChannel.Production, ConfigEpoch = 1,
+        NoticeId = "maintenance-window", IssuedAt = now, ExpiresAt = now.AddDays(7),
+        Title = new LocalizedText { En = "Planned maintenance", Fa = "نگهداری برنامه‌ریزی‌شده" },
+        Body = new LocalizedText { En = "The portal is read-only on Friday.", Fa = "پورتال جمعه فقط خواندنی است." },
+        Action = new NoticeAction { Label = new LocalizedText { En = "Details", Fa = "جزئیات" }, Path = "/fa/news" },
+    };
+
+    /// <summary>Serves <paramref name="content"/> at <paramref name="address"/>.</summary>
+    public void Serve(Uri address, byte[] content) => _files[(address.Host, address.AbsolutePath)] = content;
 
     /// <summary>Publishes <paramref name="artifact"/> at <paramref name="path"/> on both config sources, or on one.</summary>
     public void Publish(string path, byte[] artifact, Uri? only = null)

@@ -6,7 +6,7 @@
 // - the support endpoint (support.valvonix.example): POST /v1/reports validates a report and answers a receipt,
 //   409 for a report id it already has, 400 for an invalid one;
 // - the update downloads (downloads.valvonix.example): packages of known size and SHA-256, Windows feeds;
-// - the usage-statistics origin (stats.valvonix.example): takes the posts the app sends.
+// - the usage-statistics origin (stats.valvonix.example) and each endpoint's /_connect/stats: take the posts the app sends.
 // CreateHandler gives the HttpMessageHandler that a client on this machine uses to reach it.
 using System.Collections.Concurrent;
 using System.Net;
@@ -188,7 +188,7 @@ public sealed class StubServer : IAsyncDisposable
         {
             await ReceiveReportAsync(context).ConfigureAwait(false);
         }
-        else if (host == StatsOrigin.Host && HttpMethods.IsPost(context.Request.Method))
+        else if (HttpMethods.IsPost(context.Request.Method) && (host == StatsOrigin.Host || path.StartsWith("/_connect/stats", StringComparison.Ordinal)))
         {
             using var reader = new StreamReader(context.Request.Body);
             UsagePosts.Enqueue((path, await reader.ReadToEndAsync().ConfigureAwait(false)));

@@ -9,7 +9,9 @@ if (args is ["factory"])
     return;
 }
 await using StubServer server = await StubServer.StartAsync(args.Length > 0 ? int.Parse(args[0]) : 0);
-Console.WriteLine($"Stand-in servers on https://127.0.0.1:{server.Port} for *.{StubServer.Domain}, certificate {server.Certificate.GetCertHashString()}");
+File.WriteAllBytes("valvonix-stand-in.cer", server.Certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
+Console.WriteLine($"Stand-in servers on https://127.0.0.1:{server.Port} for *.{StubServer.Domain}, " +
+    $"certificate {server.Certificate.GetCertHashString()} written to valvonix-stand-in.cer");
 var stopped = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stopped.TrySetResult(); };
 await stopped.Task;

@@ -76,7 +76,7 @@ public partial class SupportReportPage : ContentPage
 
     private void OnCancelClicked(object? sender, EventArgs e) => _completion.TrySetResult(null);
     private void OnPreviewClicked(object? sender, EventArgs e) => CompleteReport(openWhatsApp: false);
-    private void OnWhatsAppClicked(object? sender, EventArgs e) { }
+    private void OnWhatsAppClicked(object? sender, EventArgs e) => CompleteReport(openWhatsApp: true);
 
     private void CompleteReport(bool openWhatsApp)
     {

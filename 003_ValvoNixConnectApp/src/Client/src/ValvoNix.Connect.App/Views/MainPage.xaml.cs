@@ -214,7 +214,7 @@ public partial class MainPage : ContentPage, IDisposable
     {
         if (_windowClosed) return;
         Show(transition.Decision);
-        if (transition.Effects.Contains(ResolverEffect.WarnSwitch))
+        if (transition.Effects.Contains(ResolverEffect.WarnFormLoss))
             DisplayAlertAsync(AppStrings.SwitchWarningTitle, AppStrings.SwitchWarningMessage, AppStrings.Ok);
     }
 
@@ -380,7 +380,7 @@ public partial class MainPage : ContentPage, IDisposable
                 ? string.Format(English, ReadOnlyAsOf, asOf.ToLocalTime().ToString("g", English))
                 : AppStrings.ModeReadOnlyUndated);
         if (!destination.AuthReady) messages.Add(AppStrings.ModeAuthUnavailable);
-        if (status is ResolverStatus.RefreshingUsingLkg) messages.Add(AppStrings.ModeChecking);
+        if (status is ResolverStatus.Suspect) messages.Add(AppStrings.ModeChecking);
         ModeIndicator.Text = string.Join('\n', messages);
         ModeIndicator.IsVisible = messages.Count > 0;
     }
@@ -392,16 +392,16 @@ public partial class MainPage : ContentPage, IDisposable
             RecoveryNotice.RendererUnavailable => (
                 AppStrings.RendererUnavailableTitle,
                 AppStrings.RendererUnavailableMessage),
-            RecoveryNotice.NoTrustedConfiguration => (
+            RecoveryNotice.Unavailable => (
                 AppStrings.UnavailableTitle, AppStrings.UnavailableMessage),
             RecoveryNotice.Offline => (AppStrings.OfflineTitle, AppStrings.OfflineMessage),
-            RecoveryNotice.LastTrustedConfigurationExpired => (
+            RecoveryNotice.BlockedExpired => (
                 AppStrings.BlockedTitle, AppStrings.BlockedExpired),
-            RecoveryNotice.FutureRegression => (
+            RecoveryNotice.BlockedClock => (
                 AppStrings.BlockedTitle, AppStrings.BlockedClock),
-            RecoveryNotice.CorruptedState => (
+            RecoveryNotice.BlockedCorrupt => (
                 AppStrings.BlockedTitle, AppStrings.BlockedCorrupt),
-            RecoveryNotice.VersionBlocked => (
+            RecoveryNotice.BlockedVersion => (
                 AppStrings.BlockedTitle, AppStrings.BlockedVersion),
             _ => (AppStrings.BlockedTitle, AppStrings.BlockedOther),
         };
@@ -483,15 +483,15 @@ public partial class MainPage : ContentPage, IDisposable
                 // Modal back must not leave a hidden menu to open later.
                 NavigationMenuOverlay.IsVisible = false;
                 return true;
-            case BackAction.CloseOptionalUpdate:
+            case BackAction.DismissUpdateCard:
                 OnUpdateLaterClicked(this, EventArgs.Empty);
                 return true;
-            case BackAction.KeepMandatoryUpdate:
+            case BackAction.WaitForDownload:
                 return true;
-            case BackAction.CloseNotice:
+            case BackAction.DismissNotice:
                 DismissNotice();
                 return true;
-            case BackAction.GoBack:
+            case BackAction.WebHistoryBack:
                 webView!.GoBack();
                 return true;
             default:
@@ -752,11 +752,11 @@ public partial class MainPage : ContentPage, IDisposable
     {
         _resolver.RefreshNetwork();
         if (_windowClosed || !_resolver.IsNetworkAvailable || sender is not ShellWebView shellWeb) return;
-        if (decision is FailureDecision.RetrySameSelection or FailureDecision.ExhaustRetries &&
+        if (decision is FailureDecision.Suspect or FailureDecision.Quarantine &&
             ReferenceEquals(shellWeb, WebHost.Content))
         {
             if (_recovery.RecordPageFailure())
-                decision = FailureDecision.ExhaustRetries;
+                decision = FailureDecision.Quarantine;
             _failedAtGeneration = _shown?.Generation ?? 0;
             Show(_shown);
         }
@@ -860,9 +860,9 @@ public partial class MainPage : ContentPage, IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             ActionResult.Text = result.Status switch
             {
-                RecoveryImportStatus.Applied => AppStrings.ImportDone,
+                RecoveryImportStatus.Imported => AppStrings.ImportDone,
                 RecoveryImportStatus.AlreadyCurrent => AppStrings.ImportAlreadyCurrent,
-                RecoveryImportStatus.Invalid => AppStrings.ImportNotStored,
+                RecoveryImportStatus.NotStored => AppStrings.ImportNotStored,
                 _ => string.Format(CultureInfo.InvariantCulture, ImportRejected, result.Failure)
             };
         }
@@ -1013,6 +1013,13 @@ public partial class MainPage : ContentPage, IDisposable
         var address = AppNotices.ActionAddress(action, shellWeb.Endpoint.Origin);
         if (address is null || shellWeb.IsRefused(address.AbsoluteUri)) return null;
         return (shellWeb, address);
+    }
+
+    private void RefreshNoticeAction()
+    {
+        var label = _shownNotice is { } notice ? Localized(notice).ActionLabel : null;
+        NoticeActionButton.Text = label?.Text ?? string.Empty;
+        NoticeActionButton.IsVisible = label is not null && NoticeDestination() is not null;
     }
 
     private void OnNoticeActionClicked(object? sender, EventArgs e)
@@ -1251,6 +1258,12 @@ public partial class MainPage : ContentPage, IDisposable
             await Clipboard.Default.SetTextAsync(report);
             if (!_windowClosed)
                 await DisplayAlertAsync(AppStrings.ReportProblem, AppStrings.DiagnosticsCopied, AppStrings.Ok);
+            return;
+        }
+        if (choice == AppStrings.ReportWhatsApp)
+        {
+            if (!await Launcher.Default.TryOpenAsync(SupportReport.BuildWhatsAppUri(report)) && !_windowClosed)
+                await DisplayAlertAsync(AppStrings.ReportProblem, AppStrings.ReportWhatsAppUnavailable, AppStrings.Ok);
             return;
         }
         if (choice != AppStrings.ReportShare && choice != AppStrings.ReportEmail) return;

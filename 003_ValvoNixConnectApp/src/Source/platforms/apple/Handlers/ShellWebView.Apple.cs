@@ -2,6 +2,7 @@ using CoreGraphics;
 using ValvoNix.Connect.App.Services;
 using ValvoNix.Connect.App.Views;
 using ValvoNix.Connect.Core.Navigation;
+using ValvoNix.Connect.Core.Resolution;
 using ValvoNix.Connect.Contracts.Config;
 using Foundation;
 using Microsoft.Maui.Handlers;
@@ -118,6 +119,88 @@ public sealed class ShellWebViewApple : WebViewHandler
             }
         }
 
+        [Export("webView:didFailProvisionalNavigation:withError:")]
+        public override void DidFailProvisionalNavigation(WKWebView webView, WKNavigation navigation, NSError error)
+        {
+            base.DidFailProvisionalNavigation(webView, navigation, error);
+            ReportFailedLoad(webView, error);
+        }
+
+        [Export("webView:didFailNavigation:withError:")]
+        public override void DidFailNavigation(WKWebView webView, WKNavigation navigation, NSError error)
+        {
+            base.DidFailNavigation(webView, navigation, error);
+            ReportFailedLoad(webView, error);
+        }
+
+        [Export("webViewWebContentProcessDidTerminate:")]
+        public void ContentProcessDidTerminate(WKWebView webView)
+        {
+            if (Shell(webView) is { } shell) shell.ReportRenderProcessGone();
+        }
+
+        // A main-frame answer is checked before it is shown: an error status is a content failure (and a
+        // 5xx or 429 the edge readiness rule's decision); what the view cannot show becomes a download.
+        [Export("webView:decidePolicyForNavigationResponse:decisionHandler:")]
+        public void DecidePolicy(
+            WKWebView webView, WKNavigationResponse navigationResponse,
+            Action<WKNavigationResponsePolicy> decisionHandler)
+        {
+            if (!navigationResponse.IsForMainFrame || Shell(webView) is not { } shell)
+            {
+                decisionHandler(WKNavigationResponsePolicy.Allow);
+                return;
+            }
+            var url = navigationResponse.Response.Url?.AbsoluteString ?? string.Empty;
+            if (navigationResponse.Response is NSHttpUrlResponse { StatusCode: >= 400 } http)
+            {
+                var status = (int)http.StatusCode;
+                shell.ReportContentFailure(ContentFrame.MainFrame, url, ContentFailure.HttpError, status);
+                if (EndpointCircuitBreaker.ClassifyResponse(status) is not FailureDecision.NoFailover and var decision)
+                    shell.ReportFailure(decision);
+            }
+            decisionHandler(navigationResponse.CanShowMimeType
+                ? WKNavigationResponsePolicy.Allow
+                : WKNavigationResponsePolicy.Download);
+        }
+
+        [Export("webView:navigationResponse:didBecomeDownload:")]
+        public void NavigationResponseDidBecomeDownload(WKWebView webView, WKNavigationResponse navigationResponse, WKDownload download)
+        {
+            if (Shell(webView) is { } shell)
+                download.Delegate = new ShellDownloadDelegate(shell);
+            else
+                download.Cancel(null);
+        }
+
+        // A failed main-frame load: the content failure for the diagnostics, and the classifier's decision for
+        // the host. A load cancelled by the view itself (a refused navigation, a download) is no failure.
+        void ReportFailedLoad(WKWebView webView, NSError error)
+        {
+            if (Shell(webView) is not { } shell || error.Domain == NSError.NSUrlErrorDomain && error.Code == -999 ||
+                error.Domain == "WebKitErrorDomain" && error.Code is 102 or 101)
+                return;
+            (ProbeOutcome outcome, ContentFailure failure) = error.Domain != NSError.NSUrlErrorDomain
+                ? (ProbeOutcome.NetworkError, ContentFailure.Unknown)
+                : error.Code switch
+                {
+                    -1001 => (ProbeOutcome.Timeout, ContentFailure.Timeout),
+                    -1003 or -1006 => (ProbeOutcome.NetworkError, ContentFailure.HostLookup),
+                    -1004 or -1009 or -1020 => (ProbeOutcome.NetworkError, ContentFailure.Connect),
+                    -1005 => (ProbeOutcome.NetworkError, ContentFailure.Reset),
+                    >= -1206 and <= -1200 => (ProbeOutcome.TlsFailure, ContentFailure.TlsFailure),
+                    _ => (ProbeOutcome.NetworkError, ContentFailure.Transport),
+                };
+            var url = (error.UserInfo?[NSError.UrlErrorFailingUrlStringErrorKey] as NSString)?.ToString()
+                ?? webView.Url?.AbsoluteString ?? shell.Endpoint.Origin;
+            shell.ReportContentFailure(ContentFrame.MainFrame, url, failure, null, $"{error.Domain} {error.Code}");
+            shell.ReportFailure(EndpointCircuitBreaker.Classify(outcome));
+        }
+
+        ShellWebView? Shell(WKWebView webView) =>
+            _handler.TryGetTarget(out var handler) && handler.VirtualView is ShellWebView shell && handler.PlatformView == webView
+                ? shell : null;
+
         [Export("webView:decidePolicyForNavigationAction:decisionHandler:")]
         public override void DecidePolicy(
             WKWebView webView, WKNavigationAction navigationAction,
@@ -131,6 +214,44 @@ public sealed class ShellWebViewApple : WebViewHandler
             }
             base.DecidePolicy(webView, navigationAction, decisionHandler);
         }
+    }
+
+    // Keeps a file the portal hands over when it is from the endpoint, of an accepted type and within the size
+    // bound, in the user's Downloads folder; every end of it is reported to the shell.
+    internal sealed class ShellDownloadDelegate(ShellWebView shell) : NSObject, IWKDownloadDelegate
+    {
+        string? _path;
+
+        [Export("download:decideDestinationUsingResponse:suggestedFilename:completionHandler:")]
+        public void DecideDestination(WKDownload download, NSUrlResponse response, string suggestedFilename, Action<NSUrl?> completionHandler)
+        {
+            var refusal = !shell.IsOwnOrigin(response.Url?.AbsoluteString ?? string.Empty) ? DownloadRefusal.OffOrigin
+                : DownloadPolicy.ExtensionFor(response.MimeType) is null ? DownloadRefusal.ContentType
+                : (DownloadRefusal?)null;
+            if (refusal is not null || response.ExpectedContentLength > DownloadPolicy.MaxBytes)
+            {
+                completionHandler(null);
+                shell.ReportDownload(refusal is null
+                    ? new DownloadOutcome(DownloadStatus.TooLarge)
+                    : new DownloadOutcome(DownloadStatus.Refused, Reason: refusal));
+                return;
+            }
+            var folder = NSFileManager.DefaultManager.GetUrls(NSSearchPathDirectory.DownloadsDirectory, NSSearchPathDomain.User)[0].Path!;
+            var extension = DownloadPolicy.ExtensionFor(response.MimeType)!;
+            var name = DownloadPolicy.SafeFileName(suggestedFilename, extension);
+            _path = System.IO.Path.Join(folder, name);
+            for (var copy = 1; System.IO.File.Exists(_path); copy++)
+                _path = System.IO.Path.Join(folder, $"{System.IO.Path.GetFileNameWithoutExtension(name)} ({copy}){extension}");
+            completionHandler(NSUrl.FromFilename(_path));
+        }
+
+        [Export("downloadDidFinish:")]
+        public void DidFinish(WKDownload download) =>
+            shell.ReportDownload(new DownloadOutcome(DownloadStatus.Saved, System.IO.Path.GetFileName(_path)));
+
+        [Export("download:didFailWithError:resumeData:")]
+        public void DidFail(WKDownload download, NSError error, NSData? resumeData) =>
+            shell.ReportDownload(new DownloadOutcome(DownloadStatus.Failed));
     }
 
     protected override void ConnectHandler(WKWebView platformView)

@@ -36,6 +36,7 @@ public sealed class ResolverHost : IDisposable
     private bool _launched;
     private volatile bool _networkAvailable = true;
     private ITimer? _timer;
+    private CancellationToken _running;
 
     public ResolverHost(
         IConfigStore store,
@@ -73,6 +74,7 @@ public sealed class ResolverHost : IDisposable
     public async Task RunAsync(CancellationToken cancellationToken = default)
     {
         using var run = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifetime.Token);
+        _running = run.Token;
         Post(_launched ? ResolverEvent.Resumed() : ResolverEvent.Launched());
         _launched = true;
         try
@@ -200,7 +202,7 @@ public sealed class ResolverHost : IDisposable
             _ => null, // WarnFormLoss is the page's to show; ScheduleRetry arms the timer in Arm.
         };
         if (run is null) return;
-        CancellationToken token = _lifetime.Token;
+        CancellationToken token = _running; // effects end with the run that started them
         Task task = Task.Run(async () =>
         {
             try

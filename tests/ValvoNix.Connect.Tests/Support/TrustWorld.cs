@@ -14,8 +14,8 @@ namespace ValvoNix.Connect.Tests.Support;
 /// </summary>
 internal sealed class TrustWorld : IDisposable
 {
-    public static readonly Uri SourceA = new("https://config-a.valvonix.example/connect/config.jws");
-    public static readonly Uri SourceB = new("https://config-b.valvonix.example/connect/config.jws");
+    public static readonly Uri SourceA = StubServer.SourceA;
+    public static readonly Uri SourceB = StubServer.SourceB;
 
     public readonly DateTimeOffset Now = DateTimeOffset.FromUnixTimeSeconds(TimeProvider.System.GetUtcNow().ToUnixTimeSeconds());
     public readonly StubKey[] RootKeys = [StubKey.Create("root-a"), StubKey.Create("root-b"), StubKey.Create("root-c")];
@@ -38,9 +38,8 @@ internal sealed class TrustWorld : IDisposable
     public byte[] BootstrapJson => Signer.FactoryBootstrap(Documents.AppId, ConfigChannel.Production, ConfigProfile.Production,
         [(SourceA, NetworkScope.Public), (SourceB, NetworkScope.Public)], FactoryRoot);
 
-    public EndpointConfig Config(int version, int rootVersion = 1) => Documents.Config(version, Now.AddHours(-1),
-        [Documents.Endpoint("eu", "https://eu.valvonix.example", 1), Documents.Endpoint("asia", "https://asia.valvonix.example", 2)],
-        [Documents.Source("a", "one", SourceA), Documents.Source("b", "two", SourceB)], rootVersion);
+    public EndpointConfig Config(int version, int rootVersion = 1) =>
+        StubServer.Config(version, Now.AddHours(-1)) with { RootVersion = rootVersion };
 
     /// <summary>Writes <paramref name="artifact"/> at <paramref name="path"/> under every source, or one.</summary>
     public void Publish(string path, byte[] artifact, Uri? only = null)

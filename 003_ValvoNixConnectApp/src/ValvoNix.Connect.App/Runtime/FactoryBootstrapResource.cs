@@ -47,7 +47,7 @@ public static class FactoryBootstrapResource
     {
         ArgumentNullException.ThrowIfNull(bootstrap);
         VerificationResult<DeploymentProfileDocument> parsed =
-            PayloadParser.Parse(Read("deployment-profile.json"), DeploymentProfileJsonContext.Default.DeploymentProfileDocument);
+            PayloadParser.Parse(Read("deployment-profile.json"), FactoryBootstrapJsonContext.Default.DeploymentProfileDocument);
         if (!parsed.IsAccepted)
             return VerificationResult<DeploymentProfile>.Reject(parsed.Failure.Value);
         DeploymentProfileDocument document = parsed.Value;

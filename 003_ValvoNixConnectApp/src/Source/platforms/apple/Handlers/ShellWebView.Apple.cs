@@ -218,12 +218,12 @@ public sealed class ShellWebViewApple : WebViewHandler
 
     // Keeps a file the portal hands over when it is from the endpoint, of an accepted type and within the size
     // bound, in the user's Downloads folder; every end of it is reported to the shell.
-    internal sealed class ShellDownloadDelegate(ShellWebView shell) : NSObject, IWKDownloadDelegate
+    internal sealed class ShellDownloadDelegate(ShellWebView shell) : WKDownloadDelegate
     {
         string? _path;
 
         [Export("download:decideDestinationUsingResponse:suggestedFilename:completionHandler:")]
-        public void DecideDestination(WKDownload download, NSUrlResponse response, string suggestedFilename, Action<NSUrl?> completionHandler)
+        public override void DecideDestination(WKDownload download, NSUrlResponse response, string suggestedFilename, Action<NSUrl?> completionHandler)
         {
             var refusal = !shell.IsOwnOrigin(response.Url?.AbsoluteString ?? string.Empty) ? DownloadRefusal.OffOrigin
                 : DownloadPolicy.ExtensionFor(response.MimeType) is null ? DownloadRefusal.ContentType
@@ -246,11 +246,11 @@ public sealed class ShellWebViewApple : WebViewHandler
         }
 
         [Export("downloadDidFinish:")]
-        public void DidFinish(WKDownload download) =>
+        public override void DidFinish(WKDownload download) =>
             shell.ReportDownload(new DownloadOutcome(DownloadStatus.Saved, System.IO.Path.GetFileName(_path)));
 
         [Export("download:didFailWithError:resumeData:")]
-        public void DidFail(WKDownload download, NSError error, NSData? resumeData) =>
+        public override void DidFail(WKDownload download, NSError error, NSData? resumeData) =>
             shell.ReportDownload(new DownloadOutcome(DownloadStatus.Failed));
     }
 

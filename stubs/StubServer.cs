@@ -16,7 +16,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -239,7 +238,7 @@ public sealed class StubServer : IAsyncDisposable
         SupportReportRequest? report;
         try
         {
-            report = await JsonSerializer.DeserializeAsync(context.Request.Body, StubJsonContext.Default.SupportReportRequest)
+            report = await JsonSerializer.DeserializeAsync(context.Request.Body, ContractsJsonContext.Default.SupportReportRequest)
                 .ConfigureAwait(false);
         }
         catch (JsonException)
@@ -259,7 +258,7 @@ public sealed class StubServer : IAsyncDisposable
         context.Response.ContentType = "application/json";
         await context.Response.Body.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(
             new SupportReportReceipt { ReportId = report.ReportId, ReceivedAtUtc = DateTimeOffset.UtcNow },
-            StubJsonContext.Default.SupportReportReceipt)).ConfigureAwait(false);
+            ContractsJsonContext.Default.SupportReportReceipt)).ConfigureAwait(false);
     }
 
     private static StubKey Key(string kid)
@@ -279,13 +278,3 @@ public sealed class StubServer : IAsyncDisposable
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 }
-
-[JsonSourceGenerationOptions(
-    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
-    UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
-    RespectNullableAnnotations = true,
-    RespectRequiredConstructorParameters = true,
-    Converters = [typeof(UtcTimestampJsonConverter)])]
-[JsonSerializable(typeof(SupportReportRequest))]
-[JsonSerializable(typeof(SupportReportReceipt))]
-internal sealed partial class StubJsonContext : JsonSerializerContext;

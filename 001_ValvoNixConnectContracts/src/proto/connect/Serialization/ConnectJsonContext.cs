@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using ValvoNix.Connect.Contracts.Config;
 using ValvoNix.Connect.Contracts.Health;
 using ValvoNix.Connect.Contracts.Notices;
+using ValvoNix.Connect.Contracts.Support;
 using ValvoNix.Connect.Contracts.Trust;
 using ValvoNix.Connect.Contracts.Updates;
 
@@ -23,4 +24,6 @@ namespace ValvoNix.Connect.Contracts.Serialization;
 [JsonSerializable(typeof(AppHealthResponse),       TypeInfoPropertyName = nameof(AppHealthResponse))]
 [JsonSerializable(typeof(AppNotice),               TypeInfoPropertyName = nameof(AppNotice))]
 [JsonSerializable(typeof(UpdateManifest),          TypeInfoPropertyName = nameof(UpdateManifest))]
+[JsonSerializable(typeof(SupportReportRequest),    TypeInfoPropertyName = nameof(SupportReportRequest))]
+[JsonSerializable(typeof(SupportReportReceipt),    TypeInfoPropertyName = nameof(SupportReportReceipt))]
 public sealed partial class ContractsJsonContext : JsonSerializerContext;

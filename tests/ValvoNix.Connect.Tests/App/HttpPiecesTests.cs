@@ -3,34 +3,20 @@ using ValvoNix.Connect.App.Services;
 using ValvoNix.Connect.Contracts.Errors;
 using ValvoNix.Connect.Core.Resolution;
 using ValvoNix.Connect.Stubs;
+using ValvoNix.Connect.Tests.Support;
 
 namespace ValvoNix.Connect.Tests.App;
 
-public sealed class HttpPiecesTests : IAsyncLifetime
+public sealed class HttpPiecesTests : StandInTest
 {
-    private StubServer _server = null!;
-    private NativeHttpClients _clients = null!;
-
-    public async Task InitializeAsync()
-    {
-        _server = await StubServer.StartAsync();
-        _clients = new NativeHttpClients(_server.CreateHandler);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _clients.Dispose();
-        await _server.DisposeAsync();
-    }
-
     [Theory]
     [InlineData(StubHealth.Healthy, ProbeOutcome.Healthy, null)]
     [InlineData(StubHealth.Unavailable, ProbeOutcome.ServerError, null)]
     [InlineData(StubHealth.NotJson, ProbeOutcome.NotJson, null)]
     public async Task AnEndpointIsProbedOverHttps(StubHealth health, ProbeOutcome expected, FailureReason? failure)
     {
-        _server.Health["eu"] = health;
-        var prober = new EndpointProber(new HttpEndpointProbe(_clients.Probe), TimeProvider.System, Documents.AppId,
+        Server.Health["eu"] = health;
+        var prober = new EndpointProber(new HttpEndpointProbe(Clients.Probe), TimeProvider.System, Documents.AppId,
             HealthResponseEvaluator.HealthSchemaVersion, HealthResponseEvaluator.ApiContractVersion);
 
         EndpointProbeResult result = await prober.ProbeAsync(
@@ -44,15 +30,15 @@ public sealed class HttpPiecesTests : IAsyncLifetime
     [Fact]
     public async Task ArtifactsAreFetchedRelativeToTheirSource()
     {
-        var transport = new HttpConfigTransport(_clients.Config, StubServer.SourceA);
-        _server.SilentHosts[StubServer.SourceB.Host] = true;
-        var silent = new HttpConfigTransport(_clients.Config, StubServer.SourceB);
+        var transport = new HttpConfigTransport(Clients.Config, StubServer.SourceA);
+        Server.SilentHosts[StubServer.SourceB.Host] = true;
+        var silent = new HttpConfigTransport(Clients.Config, StubServer.SourceB);
         using var deadline = new CancellationTokenSource();
 
         ArtifactFetchResult config = await transport.FetchAsync(StubServer.SourceA.AbsolutePath, default);
         ArtifactFetchResult root = await transport.FetchAsync("/production/roots/2.jws", default);
         var silentFetch = silent.FetchAsync(StubServer.SourceA.AbsolutePath, deadline.Token).AsTask();
-        _clients.Config.CancelPendingRequests();
+        Clients.Config.CancelPendingRequests();
 
         Assert.Equal(ArtifactFetchStatus.Found, config.Status);
         Assert.Equal((byte)'e', config.Artifact.Span[0]); // a compact JWS: its base64url header starts "eyJ"

@@ -5,26 +5,17 @@ using ValvoNix.Connect.Tests.Support;
 
 namespace ValvoNix.Connect.Tests.App;
 
-public sealed class SupportReportTests : IAsyncLifetime
+public sealed class SupportReportTests : StandInTest
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("valvonix-support-").FullName;
-    private StubServer _server = null!;
-    private NativeHttpClients _clients = null!;
 
-    public async Task InitializeAsync()
+    public override async Task DisposeAsync()
     {
-        _server = await StubServer.StartAsync();
-        _clients = new NativeHttpClients(_server.CreateHandler);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _clients.Dispose();
-        await _server.DisposeAsync();
+        await base.DisposeAsync();
         Directory.Delete(_folder, recursive: true);
     }
 
-    private SupportReportDelivery Delivery(string? endpoint = null) => new(_clients, new OperationLifetime(),
+    private SupportReportDelivery Delivery(string? endpoint = null) => new(Clients, new OperationLifetime(),
         new PendingSupportReportStore(Path.Join(_folder, "support-pending"), TimeProvider.System, 20), TimeProvider.System,
         SupportReportEndpoint.Parse(endpoint ?? StubServer.ReportsEndpoint.AbsoluteUri));
 
@@ -46,7 +37,7 @@ public sealed class SupportReportTests : IAsyncLifetime
 
         Assert.Equal(SupportSubmissionStatus.Accepted, result.Status);
         Assert.Equal(report.ReportId, result.Receipt!.ReportId);
-        Assert.Equal(report.Title, _server.Reports[report.ReportId].Title);
+        Assert.Equal(report.Title, Server.Reports[report.ReportId].Title);
         Assert.Null((await delivery.LoadPendingAsync(default)).Report);
         Assert.Equal(SupportSubmissionStatus.Conflict, (await delivery.SubmitAsync(report, default)).Status);
     }
@@ -59,15 +50,15 @@ public sealed class SupportReportTests : IAsyncLifetime
         SupportReportRequest report = field == "Title" ? Report() with { Title = value } : Report() with { ReplyEmail = value };
 
         Assert.Equal(SupportSubmissionStatus.Rejected, (await Delivery().SubmitAsync(report, default)).Status);
-        Assert.Empty(_server.Reports);
+        Assert.Empty(Server.Reports);
         Assert.Null((await Delivery().LoadPendingAsync(default)).Report);
     }
 
     [Fact]
     public async Task AnUnansweredReportStaysPendingUntilDiscarded()
     {
-        _server.SilentHosts[StubServer.ReportsEndpoint.Host] = true;
-        _clients.Support.Timeout = TimeSpan.FromSeconds(1);
+        Server.SilentHosts[StubServer.ReportsEndpoint.Host] = true;
+        Clients.Support.Timeout = TimeSpan.FromSeconds(1);
         SupportReportDelivery delivery = Delivery();
         SupportReportRequest report = Report();
 
@@ -82,8 +73,8 @@ public sealed class SupportReportTests : IAsyncLifetime
     [Fact]
     public async Task TheReportCarriesWhatTheResolverRecorded()
     {
-        _server.Health["eu"] = StubHealth.NotJson;
-        await using var rig = new ResolverRig(_server, Path.Join(_folder, "trust"));
+        Server.Health["eu"] = StubHealth.NotJson;
+        await using var rig = new ResolverRig(Server, Path.Join(_folder, "trust"));
         rig.Runtime.Start();
         await rig.WaitAsync(decision => ResolverRig.IsReadyAt(decision, "asia"));
 

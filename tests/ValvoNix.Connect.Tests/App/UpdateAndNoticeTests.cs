@@ -11,32 +11,28 @@ using ValvoNix.Connect.Tests.Support;
 
 namespace ValvoNix.Connect.Tests.App;
 
-public sealed class UpdateAndNoticeTests : IAsyncLifetime
+public sealed class UpdateAndNoticeTests : StandInTest
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("valvonix-update-").FullName;
     private readonly DateTimeOffset _now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-    private StubServer _server = null!;
-    private NativeHttpClients _clients = null!;
     private ResolverRig _rig = null!;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        _server = await StubServer.StartAsync();
-        _clients = new NativeHttpClients(_server.CreateHandler);
-        _rig = new ResolverRig(_server, Path.Join(_folder, "trust"));
+        await base.InitializeAsync();
+        _rig = new ResolverRig(Server, Path.Join(_folder, "trust"));
         _rig.Runtime.Start();
         await _rig.WaitAsync(decision => ResolverRig.IsReadyAt(decision, "eu"));
     }
 
-    public async Task DisposeAsync()
+    public override async Task DisposeAsync()
     {
         await _rig.DisposeAsync();
-        _clients.Dispose();
-        await _server.DisposeAsync();
+        await base.DisposeAsync();
         Directory.Delete(_folder, recursive: true);
     }
 
-    private UpdateManifestClient Manifests => new(source => new HttpConfigTransport(_clients.Config, source), TimeProvider.System);
+    private UpdateManifestClient Manifests => new(source => new HttpConfigTransport(Clients.Config, source), TimeProvider.System);
 
     private UpdateTrust Trust(string installed = "1.0.0") => _rig.Runtime.UpdateTrust! with
     {
@@ -73,7 +69,7 @@ public sealed class UpdateAndNoticeTests : IAsyncLifetime
             "expired" => Signer.Manifest(manifest with { IssuedAt = _now.AddDays(-8), ExpiresAt = _now.AddMinutes(-1) }, StubServer.SignerKey),
             _ => Signer.Manifest(manifest with { Channel = ConfigChannel.Staging }, StubServer.SignerKey),
         };
-        _server.Publish(AppUpdate.ManifestPath(ConfigChannel.Production), artifact);
+        Server.Publish(AppUpdate.ManifestPath(ConfigChannel.Production), artifact);
 
         Assert.Null(await Manifests.FindPackageAsync(_rig.Runtime.UpdateSources, Trust(), UpdatePlatforms.Android, default));
     }
@@ -84,7 +80,7 @@ public sealed class UpdateAndNoticeTests : IAsyncLifetime
     [InlineData(-1, null, false)]
     public async Task ThePackageIsKeptOnlyWhenItsSizeAndDigestMatch(int sizeOffset, string? digest, bool kept)
     {
-        var downloader = new AppPackageDownloader(_clients, TimeProvider.System);
+        var downloader = new AppPackageDownloader(Clients, TimeProvider.System);
         string path = Path.Join(_folder, "valvonix-connect.apk");
         var expected = new ExpectedPackage(StubServer.Package.Length + sizeOffset,
             digest ?? Convert.ToHexStringLower(SHA256.HashData(StubServer.Package)));
@@ -101,11 +97,11 @@ public sealed class UpdateAndNoticeTests : IAsyncLifetime
     public async Task AWindowsFeedOpensOnlyForThisPackageAndPublisher(string name, string publisher, AppUpdateResult expected)
     {
         var feed = new Uri("https://downloads.valvonix.example/connect/feed.appinstaller");
-        _server.Serve(feed, Encoding.UTF8.GetBytes(
+        Server.Serve(feed, Encoding.UTF8.GetBytes(
             $"""<AppInstaller xmlns="http://schemas.microsoft.com/appx/appinstaller/2018" Version="2.0.0.0" Uri="{feed}"><MainPackage Name="{name}" Publisher="{publisher}" Version="2.0.0.0" Uri="https://downloads.valvonix.example/connect/app.msix" /></AppInstaller>"""));
         string? launched = null;
 
-        AppUpdateResult result = await new WindowsUpdateFeedInstaller(new AppPackageDownloader(_clients, TimeProvider.System))
+        AppUpdateResult result = await new WindowsUpdateFeedInstaller(new AppPackageDownloader(Clients, TimeProvider.System))
             .OpenAsync(feed, Path.Join(_folder, "feed.appinstaller"), new Version(1, 0, 0, 0), "CN=ValvoNix",
                 path => Task.FromResult((launched = path) is not null), null, default);
 
@@ -126,7 +122,7 @@ public sealed class UpdateAndNoticeTests : IAsyncLifetime
         Assert.Null(AppNotices.ActionAddress(notice.Action! with { Path = "//evil.example/fa" }, "https://eu.valvonix.example"));
         Assert.False(AppNotices.IsNew(notice, notice.NoticeId));
 
-        _server.Publish(AppNotices.Path(ConfigChannel.Production), Signer.Notice(
+        Server.Publish(AppNotices.Path(ConfigChannel.Production), Signer.Notice(
             StubServer.Notice(_now) with { IssuedAt = _now.AddDays(-8), ExpiresAt = _now.AddMinutes(-1) }, StubServer.SignerKey));
         NoticeLookup expired = await Manifests.FindNoticeAsync(_rig.Runtime.UpdateSources, Trust(), AppNotices.MacOs, default);
         Assert.Equal((null, true), (expired.Notice, expired.Answered));

@@ -132,13 +132,23 @@ public sealed class ResolverRuntimeTests : IAsyncLifetime
     [Fact]
     public async Task ACorruptTrustStateBlocksUntilItIsResetToTheFactoryData()
     {
+        DateTimeOffset lastRootCheck;
         await using (var first = new ResolverRig(_server, TrustDirectory))
         {
             first.Runtime.Start();
             await first.WaitAsync(decision => ResolverRig.IsReadyAt(decision, "eu"));
+            lastRootCheck = first.RootChecks[^1];
         }
+        // The sources move on to a rotated root and its config; the app's trust state is then corrupted.
+        DateTimeOffset now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        using var next = StubKey.Create("root-d");
+        using var after = StubKey.Create("root-e");
+        RootPolicy successor = Documents.Root(2, now.AddHours(-1), [next, after], 2,
+            Documents.Authorize(StubServer.SignerKey, now.AddHours(-1), 2));
+        _server.Publish("/production/roots/2.jws", Signer.Root(successor, [.. StubServer.RootKeys.Take(2), next, after]));
+        _server.PublishConfig(Signer.Config(StubServer.Config(2, now) with { RootVersion = 2, ConfigEpoch = 2 }, StubServer.SignerKey));
         await File.WriteAllTextAsync(Path.Join(TrustDirectory, "trust-state.bin"), "not a trust state");
-        await using var rig = new ResolverRig(_server, TrustDirectory);
+        await using var rig = new ResolverRig(_server, TrustDirectory, lastRootCheck);
 
         rig.Runtime.Start();
         await rig.WaitAsync(decision => decision is { Status: ResolverStatus.SecurityBlocked, BlockReason: FailureReason.RootChainInvalid });
@@ -147,6 +157,7 @@ public sealed class ResolverRuntimeTests : IAsyncLifetime
         Assert.True(await rig.Runtime.ResetCorruptTrustAsync(default));
         Assert.False(await rig.Runtime.ResetCorruptTrustAsync(default)); // no longer blocked: nothing to reset
         await rig.WaitAsync(decision => ResolverRig.IsReadyAt(decision, "eu"), seen);
+        Assert.Equal(2, rig.Runtime.UpdateTrust!.Chain.NewestRoot.RootVersion);
     }
 
     [Fact]

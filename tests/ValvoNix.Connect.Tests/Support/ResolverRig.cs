@@ -16,7 +16,7 @@ internal sealed class ResolverRig : IAsyncDisposable
 {
     private readonly List<ResolverTransition> _transitions = [];
 
-    public ResolverRig(StubServer server, string trustDirectory)
+    public ResolverRig(StubServer server, string trustDirectory, DateTimeOffset? lastRootCheck = null)
     {
         var clients = new NativeHttpClients(server.CreateHandler);
         var factory = new ResolverRuntimeFactory(new HttpEndpointProbe(clients.Probe),
@@ -24,7 +24,7 @@ internal sealed class ResolverRig : IAsyncDisposable
         var bootstrap = FactoryBootstrapResource.Load().Value!;
         var settings = new ResolverRuntimeSettings(bootstrap, FactoryBootstrapResource.LoadAuthProfiles(bootstrap).Value!,
             new ConfigVerificationContext(bootstrap.AppId, bootstrap.Channel, bootstrap.Profile, new AppVersion(1, 0, 0)),
-            trustDirectory, 7, null, RootChecks.Add);
+            trustDirectory, 7, lastRootCheck, RootChecks.Add);
         Runtime = new ResolverRuntime(factory, ResolverRuntimeStartup.Ready(settings), clients,
             NullLogger<ResolverRuntime>.Instance, new OperationLifetime());
         Runtime.TransitionApplied += (_, transition) => { lock (_transitions) _transitions.Add(transition); };

@@ -148,6 +148,7 @@ public sealed class ResolverHost : IDisposable
                 return false;
             await _store.ResetAsync(token).ConfigureAwait(false);
             _trust = null;
+            _lastRootCheck = null; // the factory chain is checked for newer roots at once, as at a first start
             TrustReset?.Invoke(this, EventArgs.Empty);
             await Apply(ResolverEvent.Resumed()).ConfigureAwait(false);
             return true;

@@ -9,6 +9,7 @@ using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Platform;
 using Microsoft.Extensions.DependencyInjection;
 using System;
+using System.Net.Http.Headers;
 using WebKit;
 
 namespace ValvoNix.Connect.App.Handlers;
@@ -139,8 +140,9 @@ public sealed class ShellWebViewApple : WebViewHandler
             if (Shell(webView) is { } shell) shell.ReportRenderProcessGone();
         }
 
-        // A main-frame answer is checked before it is shown: an error status is a content failure (and a
-        // 5xx or 429 the edge readiness rule's decision); what the view cannot show becomes a download.
+        // A main-frame answer is checked before it is shown: an error status is a content failure (and, from the
+        // endpoint's own origin, a 5xx or 429 the edge readiness rule's decision); what the view cannot show, or
+        // what is sent as an attachment, becomes a download.
         [Export("webView:decidePolicyForNavigationResponse:decisionHandler:")]
         public void DecidePolicy(
             WKWebView webView, WKNavigationResponse navigationResponse,
@@ -156,16 +158,26 @@ public sealed class ShellWebViewApple : WebViewHandler
             {
                 var status = (int)http.StatusCode;
                 shell.ReportContentFailure(ContentFrame.MainFrame, url, ContentFailure.HttpError, status);
-                if (EndpointCircuitBreaker.ClassifyResponse(status) is not FailureDecision.NoFailover and var decision)
+                if (shell.IsOwnOrigin(url) && EndpointCircuitBreaker.ClassifyResponse(status) is not FailureDecision.NoFailover and var decision)
                     shell.ReportFailure(decision);
             }
-            decisionHandler(navigationResponse.CanShowMimeType
+            var attachment = navigationResponse.Response is NSHttpUrlResponse response
+                && ContentDispositionHeaderValue.TryParse(response.GetHttpHeaderValue("Content-Disposition"), out var disposition)
+                && disposition.DispositionType.Equals("attachment", StringComparison.OrdinalIgnoreCase);
+            decisionHandler(navigationResponse.CanShowMimeType && !attachment
                 ? WKNavigationResponsePolicy.Allow
                 : WKNavigationResponsePolicy.Download);
         }
 
         [Export("webView:navigationResponse:didBecomeDownload:")]
-        public void NavigationResponseDidBecomeDownload(WKWebView webView, WKNavigationResponse navigationResponse, WKDownload download)
+        public void NavigationResponseDidBecomeDownload(WKWebView webView, WKNavigationResponse navigationResponse, WKDownload download) =>
+            Keep(webView, download);
+
+        [Export("webView:navigationAction:didBecomeDownload:")]
+        public void NavigationActionDidBecomeDownload(WKWebView webView, WKNavigationAction navigationAction, WKDownload download) =>
+            Keep(webView, download);
+
+        void Keep(WKWebView webView, WKDownload download)
         {
             if (Shell(webView) is { } shell)
                 download.Delegate = new ShellDownloadDelegate(shell);
@@ -174,7 +186,8 @@ public sealed class ShellWebViewApple : WebViewHandler
         }
 
         // A failed main-frame load: the content failure for the diagnostics, and the classifier's decision for
-        // the host. A load cancelled by the view itself (a refused navigation, a download) is no failure.
+        // the host when the load was of the endpoint's own origin. A load cancelled by the view itself (a refused
+        // navigation, a download) is no failure.
         void ReportFailedLoad(WKWebView webView, NSError error)
         {
             if (Shell(webView) is not { } shell || error.Domain == NSError.NSUrlErrorDomain && error.Code == -999 ||
@@ -194,7 +207,8 @@ public sealed class ShellWebViewApple : WebViewHandler
             var url = (error.UserInfo?[NSError.UrlErrorFailingUrlStringErrorKey] as NSString)?.ToString()
                 ?? webView.Url?.AbsoluteString ?? shell.Endpoint.Origin;
             shell.ReportContentFailure(ContentFrame.MainFrame, url, failure, null, $"{error.Domain} {error.Code}");
-            shell.ReportFailure(EndpointCircuitBreaker.Classify(outcome));
+            if (shell.IsOwnOrigin(url))
+                shell.ReportFailure(EndpointCircuitBreaker.Classify(outcome));
         }
 
         ShellWebView? Shell(WKWebView webView) =>
@@ -210,6 +224,22 @@ public sealed class ShellWebViewApple : WebViewHandler
             if (navigationAction.NavigationType == WKNavigationType.FormResubmitted)
             {
                 decisionHandler(WKNavigationActionPolicy.Cancel);
+                return;
+            }
+            // A link the user activated in the main frame is admitted as a gesture, so that a messenger, store or
+            // tel: link is handed out; what Admit does not load is cancelled before the base raises Navigating.
+            if (navigationAction.NavigationType == WKNavigationType.LinkActivated
+                && navigationAction.TargetFrame?.MainFrame == true
+                && Shell(webView) is { } shell
+                && !shell.Admit(navigationAction.Request.Url?.AbsoluteString ?? string.Empty, isUserGesture: true))
+            {
+                decisionHandler(WKNavigationActionPolicy.Cancel);
+                return;
+            }
+            // A link with the download attribute is kept through the same download delegate.
+            if (navigationAction.ShouldPerformDownload)
+            {
+                decisionHandler(WKNavigationActionPolicy.Download);
                 return;
             }
             base.DecidePolicy(webView, navigationAction, decisionHandler);

@@ -1,5 +1,5 @@
 // STAND-IN: the company's servers, which cannot be had here, in one small ASP.NET Core app on this machine's
-// loopback over HTTPS (a certificate it makes at start). By host name it is:
+// loopback, or on an address given at start, over HTTPS (a certificate it makes at start). By host name it is:
 // - the config distribution (config-a/config-b.valvonix.example): serves what is published, signed through Signer
 //   with the stand-in's keys (keys/*.pem), which the app's embedded factory data trusts;
 // - the portal endpoints (eu/asia.valvonix.example): GET /health answers an AppHealthResponse from its settings;
@@ -50,11 +50,13 @@ public sealed class StubServer : IAsyncDisposable
     public static readonly DateTimeOffset FactoryIssuedAt = new(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
 
     private readonly WebApplication _app;
+    private readonly IPAddress _address;
     private readonly ConcurrentDictionary<(string Host, string Path), byte[]> _files = new();
 
-    private StubServer(WebApplication app, X509Certificate2 certificate)
+    private StubServer(WebApplication app, IPAddress address, X509Certificate2 certificate)
     {
         _app = app;
+        _address = address;
         Certificate = certificate;
     }
 
@@ -81,15 +83,16 @@ public sealed class StubServer : IAsyncDisposable
         [Documents.Endpoint("eu", $"https://eu.{Domain}", 1), Documents.Endpoint("asia", $"https://asia.{Domain}", 2)],
         [Documents.Source("a", "one", SourceA), Documents.Source("b", "two", SourceB)]);
 
-    public static async Task<StubServer> StartAsync(int port = 0)
+    public static async Task<StubServer> StartAsync(int port = 0, IPAddress? address = null)
     {
+        address ??= IPAddress.Loopback;
         X509Certificate2 certificate = CreateCertificate();
         WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
+            kestrel.Listen(address, port, listen => listen.UseHttps(certificate)));
         WebApplication app = builder.Build();
-        var server = new StubServer(app, certificate);
+        var server = new StubServer(app, address, certificate);
         app.Run(server.HandleAsync);
         await app.StartAsync().ConfigureAwait(false);
         DateTimeOffset now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
@@ -151,7 +154,7 @@ public sealed class StubServer : IAsyncDisposable
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
             try
             {
-                await socket.ConnectAsync(new IPEndPoint(IPAddress.Loopback, Port), cancellationToken).ConfigureAwait(false);
+                await socket.ConnectAsync(new IPEndPoint(_address, Port), cancellationToken).ConfigureAwait(false);
                 return new NetworkStream(socket, ownsSocket: true);
             }
             catch
@@ -274,6 +277,8 @@ public sealed class StubServer : IAsyncDisposable
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("*." + Domain);
         request.CertificateExtensions.Add(names.Build());
+        // Apple's TLS accepts a server certificate only for server authentication.
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         using X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }

@@ -23,6 +23,16 @@ public sealed class ResolverRuntimeTests : IAsyncLifetime
 
     private string TrustDirectory => TrustStateLocation.GetDirectory(_trust, ValvoNix.Connect.Contracts.Config.ConfigChannel.Production);
 
+    /// <summary>Root v2 (two new keys, threshold two) authorizing <paramref name="signer"/>, signed by the first
+    /// <paramref name="currentKeysSigning"/> current root keys and the new ones.</summary>
+    private static byte[] RotatedRoot(DateTimeOffset now, StubKey signer, int currentKeysSigning = 2)
+    {
+        using var next = StubKey.Create("root-d");
+        using var after = StubKey.Create("root-e");
+        RootPolicy successor = Documents.Root(2, now.AddHours(-1), [next, after], 2, Documents.Authorize(signer, now.AddHours(-1), 2));
+        return Signer.Root(successor, [.. StubServer.RootKeys.Take(currentKeysSigning), next, after]);
+    }
+
     [Fact]
     public async Task StartResolvesTheHealthyEndpointAndASecondStartReadsTheStoredTrust()
     {
@@ -47,12 +57,9 @@ public sealed class ResolverRuntimeTests : IAsyncLifetime
     [InlineData(1, 1)]
     public async Task ANewerRootIsAdoptedAtARootCheckOnlyWithTheThreshold(int currentKeysSigning, int adoptedVersion)
     {
-        using var next = StubKey.Create("root-d");
-        using var after = StubKey.Create("root-e");
         using var signer = StubKey.Create("signer-two");
         DateTimeOffset now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        RootPolicy successor = Documents.Root(2, now.AddHours(-1), [next, after], 2, Documents.Authorize(signer, now.AddHours(-1), 2));
-        _server.Publish("/production/roots/2.jws", Signer.Root(successor, [.. StubServer.RootKeys.Take(currentKeysSigning), next, after]));
+        _server.Publish("/production/roots/2.jws", RotatedRoot(now, signer, currentKeysSigning));
         // Source B already serves the config of the new root; source A still the one of the current root.
         _server.Publish(StubServer.SourceB.AbsolutePath,
             Signer.Config(StubServer.Config(2, now) with { RootVersion = 2, ConfigEpoch = 2 }, signer), StubServer.SourceB);
@@ -112,11 +119,7 @@ public sealed class ResolverRuntimeTests : IAsyncLifetime
         _server.SilentHosts[StubServer.SourceA.Host] = true;
         _server.SilentHosts[StubServer.SourceB.Host] = true;
         DateTimeOffset now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        using var next = StubKey.Create("root-d");
-        using var after = StubKey.Create("root-e");
-        RootPolicy successor = Documents.Root(2, now.AddHours(-1), [next, after], 2,
-            Documents.Authorize(StubServer.SignerKey, now.AddHours(-1), 2));
-        byte[] bundle = Signer.RecoveryBundle([Signer.Root(successor, [.. StubServer.RootKeys.Take(2), next, after])],
+        byte[] bundle = Signer.RecoveryBundle([RotatedRoot(now, StubServer.SignerKey)],
             Signer.Config(StubServer.Config(5, now) with { RootVersion = 2, ConfigEpoch = 2 }, StubServer.SignerKey));
         await using var rig = new ResolverRig(_server, TrustDirectory);
         rig.Runtime.Start();
@@ -141,11 +144,7 @@ public sealed class ResolverRuntimeTests : IAsyncLifetime
         }
         // The sources move on to a rotated root and its config; the app's trust state is then corrupted.
         DateTimeOffset now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        using var next = StubKey.Create("root-d");
-        using var after = StubKey.Create("root-e");
-        RootPolicy successor = Documents.Root(2, now.AddHours(-1), [next, after], 2,
-            Documents.Authorize(StubServer.SignerKey, now.AddHours(-1), 2));
-        _server.Publish("/production/roots/2.jws", Signer.Root(successor, [.. StubServer.RootKeys.Take(2), next, after]));
+        _server.Publish("/production/roots/2.jws", RotatedRoot(now, StubServer.SignerKey));
         _server.PublishConfig(Signer.Config(StubServer.Config(2, now) with { RootVersion = 2, ConfigEpoch = 2 }, StubServer.SignerKey));
         await File.WriteAllTextAsync(Path.Join(TrustDirectory, "trust-state.bin"), "not a trust state");
         await using var rig = new ResolverRig(_server, TrustDirectory, lastRootCheck);

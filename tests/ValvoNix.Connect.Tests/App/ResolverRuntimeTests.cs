@@ -52,6 +52,24 @@ public sealed class ResolverRuntimeTests : IAsyncLifetime
         Assert.DoesNotContain(second.Transitions, transition => transition.Decision.Status == ResolverStatus.RefreshConfig);
     }
 
+    [Fact]
+    public async Task AnEndpointConfiguredReadOnlyIsSelectedReadOnlyThoughItsHealthAnswersNormal()
+    {
+        DateTimeOffset now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var config = StubServer.Config(2, now);
+        _server.PublishConfig(Signer.Config(config with
+        {
+            Endpoints = [config.Endpoints[0] with { MaxMode = ValvoNix.Connect.Contracts.ServiceMode.ReadOnly }, config.Endpoints[1]],
+        }, StubServer.SignerKey));
+        _server.Health["asia"] = StubHealth.Unavailable;
+        await using var rig = new ResolverRig(_server, TrustDirectory);
+
+        rig.Runtime.Start();
+
+        ResolverDecision ready = await rig.WaitAsync(decision => decision.Status is ResolverStatus.ReadyFull or ResolverStatus.ReadyReadOnly);
+        Assert.Equal((ResolverStatus.ReadyReadOnly, "eu"), (ready.Status, ready.Destination!.Endpoint.Id));
+    }
+
     [Theory]
     [InlineData(2, 2)]
     [InlineData(1, 1)]

@@ -81,6 +81,7 @@ public sealed class CandidateSelector(
             if (result.IsHealthy && timeProvider.GetElapsedTime(roundStarted, completedAt) <= roundBudget)
             {
                 var mode = context.AuthorizedMode == ServiceMode.ReadOnly ||
+                    endpoint.MaxMode == ServiceMode.ReadOnly ||
                     result.Healthy.Ceiling is ServiceMode.ReadOnly or ServiceMode.Maintenance
                         ? ServiceMode.ReadOnly
                         : ServiceMode.Full;

@@ -71,6 +71,8 @@ public class TelemetryTests
         Assert.False(tracker.TryRestartRenderer());
         tracker.SelectDestination("https://asia.valvonix.example");
         Assert.False(tracker.RecordPageFailure());
+        tracker.RecordDocumentLoaded(); // a loaded document clears the earlier failure
+        Assert.False(tracker.RecordPageFailure());
         Assert.True(tracker.TryRestartRenderer());
     }
 }

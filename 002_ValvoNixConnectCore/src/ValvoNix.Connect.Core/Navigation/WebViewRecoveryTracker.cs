@@ -42,7 +42,11 @@ public sealed class WebViewRecoveryTracker
     /// A document the destination is actually displaying proves the route good
     /// again, so any failures left over from an earlier incarnation of the same
     /// page must not combine with a later, unrelated glitch into a rebuild.
-    public void RecordDocumentLoaded() => RenewPageBudgetIfQuiet(_timeProvider.GetTimestamp());
+    public void RecordDocumentLoaded()
+    {
+        _pageFailures = 0;
+        _lastPageFailure = null;
+    }
 
     private void RenewPageBudgetIfQuiet(long now)
     {

@@ -176,8 +176,9 @@ public sealed partial class ReachabilityLedger
                 _days.Remove(key);
         }
 
+        var today = UsageStatsReport.Day(_timeProvider.GetUtcNow());
         while (_days.Count > MaxDays)
-            _days.Remove(_days.Keys.First());
+            _days.Remove(_days.Keys.First(key => key != today));
     }
 
     private sealed class DayCounts

@@ -42,7 +42,7 @@ public sealed class RecoveryImporter
         var recovering = span.Length >= 1 && span[0] == (byte)'{';
         if (file.Length > (recovering ? MaxBundleBytes : 64 * 1024))
         {
-            return Rejected(FailureReason.RecoveryMissingKey);
+            return Rejected(FailureReason.ArtifactTooLarge);
         }
 
         IReadOnlyList<byte[]> roots = Array.Empty<byte[]>();

@@ -30,6 +30,7 @@ public sealed class ResolverHost : IDisposable
     private readonly List<Task> _effects = [];
     private LoadedTrustState? _trust;
     private ConfigFetchResult? _fetched;
+    private readonly Lock _rootCheckGate = new();
     private DateTimeOffset? _lastRootCheck;
     private long? _currentSince;
     private int _failures;
@@ -148,7 +149,7 @@ public sealed class ResolverHost : IDisposable
                 return false;
             await _store.ResetAsync(token).ConfigureAwait(false);
             _trust = null;
-            _lastRootCheck = null; // the factory chain is checked for newer roots at once, as at a first start
+            lock (_rootCheckGate) _lastRootCheck = null; // the factory chain is checked for newer roots at once, as at a first start
             TrustReset?.Invoke(this, EventArgs.Empty);
             await Apply(ResolverEvent.Resumed()).ConfigureAwait(false);
             return true;
@@ -369,14 +370,23 @@ public sealed class ResolverHost : IDisposable
     }
 
     /// <summary>A refresh of the stored and factory sources; roots are checked when none was checked for a day.</summary>
+    /// <remarks>Effects build their requests off the loop: the check time is taken under a lock, and its record raised on the loop.</remarks>
     private ConfigRefreshRequest Request(LoadedTrustState current, TimeSpan budget)
     {
-        DateTimeOffset now = _time.GetUtcNow();
-        bool checkRoots = _lastRootCheck is not { } last || now - last >= RootCheckInterval || now < last;
-        if (checkRoots)
+        bool checkRoots;
+        lock (_rootCheckGate)
         {
-            _lastRootCheck = now;
-            RootCheckRecorded?.Invoke(this, now);
+            DateTimeOffset now = _time.GetUtcNow();
+            checkRoots = _lastRootCheck is not { } last || now - last >= RootCheckInterval || now < last;
+            if (checkRoots)
+            {
+                _lastRootCheck = now;
+                Enqueue(_ =>
+                {
+                    RootCheckRecorded?.Invoke(this, now);
+                    return Task.CompletedTask;
+                });
+            }
         }
         return new ConfigRefreshRequest(current, [.. current.DiscoverySources.Concat(_options.FactorySources).Distinct()],
             _options.Context, budget, checkRoots);

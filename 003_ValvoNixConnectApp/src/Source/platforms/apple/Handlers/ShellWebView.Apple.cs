@@ -226,10 +226,11 @@ public sealed class ShellWebViewApple : WebViewHandler
                 decisionHandler(WKNavigationActionPolicy.Cancel);
                 return;
             }
-            // A link the user activated in the main frame is admitted as a gesture, so that a messenger, store or
-            // tel: link is handed out; what Admit does not load is cancelled before the base raises Navigating.
+            // A link the user activated in the main frame, or one that targets a new window (which the base loads
+            // in this view), is admitted as a gesture, so that a messenger, store or tel: link is handed out; what
+            // Admit does not load is cancelled before the base raises Navigating.
             if (navigationAction.NavigationType == WKNavigationType.LinkActivated
-                && navigationAction.TargetFrame?.MainFrame == true
+                && navigationAction.TargetFrame?.MainFrame != false
                 && Shell(webView) is { } shell
                 && !shell.Admit(navigationAction.Request.Url?.AbsoluteString ?? string.Empty, isUserGesture: true))
             {

@@ -154,7 +154,7 @@ public sealed class CandidateSelector(
         if (endpoint.OriginSlots is not int slots)
             return endpoint;
         var slot = installSeed % (uint)slots;
-        return endpoint with { Origin = $"https://s{slot:D3}-{endpoint.Origin["https://s000-".Length..]}" };
+        return endpoint with { Origin = $"https://s{slot:D3}-{endpoint.Origin[StructuralValidator.SlotPrefix.Length..]}" };
     }
 
     static bool Satisfies(ServiceMode available, ServiceMode required) =>

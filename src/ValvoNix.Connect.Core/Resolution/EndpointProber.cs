@@ -14,7 +14,6 @@ using ValvoNix.Connect.Contracts.Errors;
 /// <remarks>Timeout, cancellation, transport errors, TLS failures, HTTP status, content type, size, JSON shape and health-body evidence remain distinct (FR-9, FR-10).</remarks>
 public sealed class EndpointProber(IEndpointProbe probe, TimeProvider timeProvider, string appId, int supportedSchemaVersion, int supportedApiContractVersion, Action<ResolverDiagnostic>? diagnostics = null, Action<string, ProbeOutcome>? probeObserved = null, Func<string, CancellationToken, Task<IReadOnlyList<IPAddress>>>? resolveHost = null)
 {
-    private const int MaximumBodyBytes=16384;
     private readonly IEndpointProbe _probe=probe??throw new ArgumentNullException(nameof(probe));
     private readonly TimeProvider _timeProvider=timeProvider??throw new ArgumentNullException(nameof(timeProvider));
     private readonly string _appId=string.IsNullOrEmpty(appId)?throw new ArgumentException("An app id is required.",nameof(appId)):appId;
@@ -76,10 +75,10 @@ public sealed class EndpointProber(IEndpointProbe probe, TimeProvider timeProvid
     }
     private async ValueTask<EndpointProbeResult> ProbeDirectPortalAsync(EndpointDescriptor endpoint,CancellationToken cancellationToken)
     {
-        var first=endpoint with { HealthPath="/fa/auth/sign-in" };
+        var first=endpoint with { HealthPath=PortalPagesHealth.SignInPath };
         var firstFailure=DirectPortalFailure(await _probe.ProbeAsync(first,cancellationToken).ConfigureAwait(false),200,IsHtml);
         if (firstFailure is not null) return firstFailure;
-        var second=endpoint with { HealthPath="/api/p/crm/login" };
+        var second=endpoint with { HealthPath=PortalPagesHealth.LoginPath };
         var secondFailure=DirectPortalFailure(await _probe.ProbeAsync(second,cancellationToken).ConfigureAwait(false),405,IsJson);
         if (secondFailure is not null) return secondFailure;
         if (endpoint.MaxMode==ServiceMode.PortalPages) return EndpointProbeResult.Invalid(FailureReason.FilteringUnknown);
@@ -133,7 +132,7 @@ public sealed class EndpointProber(IEndpointProbe probe, TimeProvider timeProvid
         }
         if (ClassifyHeaders(response.StatusCode,response.ContentType,response.ContentLength) is { } headerFailure)
             return EndpointProbeResult.Failure(headerFailure,headerFailure is ProbeOutcome.ServerError or ProbeOutcome.RateLimited?response.RetryAfter:null);
-        if (response.Body.Length>MaximumBodyBytes) return EndpointProbeResult.Failure(ProbeOutcome.BodyTooLarge);
+        if (response.Body.Length>EndpointProbeResponse.MaxBodyBytes) return EndpointProbeResult.Failure(ProbeOutcome.BodyTooLarge);
         var verified=HealthResponseEvaluator.Evaluate(response.Body.Span,endpoint,appId,supportedSchemaVersion,supportedApiContractVersion);
         return verified.IsAccepted
             ? EndpointProbeResult.Success(verified.Value)
@@ -145,7 +144,7 @@ public sealed class EndpointProber(IEndpointProbe probe, TimeProvider timeProvid
         >=300 and <=399 => ProbeOutcome.Redirected,
         429 => ProbeOutcome.RateLimited,
         >=200 and <=299 => !IsJson(contentType)?ProbeOutcome.NotJson
-            :(contentLength>MaximumBodyBytes?ProbeOutcome.BodyTooLarge:null),
+            :(contentLength>EndpointProbeResponse.MaxBodyBytes?ProbeOutcome.BodyTooLarge:null),
         _ => ProbeOutcome.HttpError
     };
 

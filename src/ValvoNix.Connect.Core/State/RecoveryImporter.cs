@@ -40,7 +40,7 @@ public sealed class RecoveryImporter
         ArgumentNullException.ThrowIfNull(context);
         var span = file.Span;
         var recovering = span.Length >= 1 && span[0] == (byte)'{';
-        if (file.Length > (recovering ? MaxBundleBytes : 64 * 1024))
+        if (file.Length > (recovering ? MaxBundleBytes : JwsCompactVerifier.MaxArtifactBytes))
         {
             return Rejected(FailureReason.ArtifactTooLarge);
         }

@@ -59,7 +59,7 @@ public static class AppUpdate
     {
         if (package is not null && package.Platform == platform && package.Version > installed)
         return new(NewerVersionKind.Available, package.Version);
-        return platform == "android" && activeConfig is not null && installed < activeConfig.MinRecommendedAppVersion
+        return platform == UpdatePlatforms.Android && activeConfig is not null && installed < activeConfig.MinRecommendedAppVersion
             ? new(NewerVersionKind.Recommended, null)
             : NewerVersion.None;
     }

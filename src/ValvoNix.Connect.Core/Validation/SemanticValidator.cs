@@ -91,7 +91,7 @@ public sealed class SemanticValidator
                 return invalid;
             }
             var metadata = package.Sha256 is not null;
-            if (package.Platform == "android" && !metadata || package.Platform is "windows-x64" or "windows-x86" or "android-bazaar" && metadata) {
+            if (package.Platform == UpdatePlatforms.Android && !metadata || package.Platform is UpdatePlatforms.WindowsX64 or UpdatePlatforms.WindowsX86 or UpdatePlatforms.AndroidBazaar && metadata) {
                 return invalid;
             }
         }

@@ -20,7 +20,7 @@ internal static class SignedArtifact
         JsonTypeInfo<T> typeInfo)
         where T : class
     {
-        if (artifact.Length > 64 * 1024) {
+        if (artifact.Length > JwsCompactVerifier.MaxArtifactBytes) {
             return Reject<T>(FailureReason.Envelope);
         }
 

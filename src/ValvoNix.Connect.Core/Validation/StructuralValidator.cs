@@ -6,6 +6,7 @@ using ValvoNix.Connect.Contracts.Health;
 using ValvoNix.Connect.Contracts.Notices;
 using ValvoNix.Connect.Contracts.Trust;
 using ValvoNix.Connect.Contracts.Updates;
+using ValvoNix.Connect.Core.Updates;
 
 namespace ValvoNix.Connect.Core.Validation;
 
@@ -117,7 +118,7 @@ public static class StructuralValidator
         foreach (UpdatePackage package in manifest.Packages)
         {
             if (package is null || !Matches(Identifier, package.Platform, 32) ||
-                package.Bytes is < 1 or > 64 * 1024 * 1024 ||
+                package.Bytes is < 1 or > AppUpdate.MaxPackageBytes ||
                 package.Sha256 is not null && !Matches(Sha256Hex, package.Sha256, 64) ||
                 package.Urls is null || package.Urls.Count is < 1 or > 8 ||
                 package.Urls.Any(url => url is null || !Matches(PackageUrl, url.OriginalString, 512)) ||

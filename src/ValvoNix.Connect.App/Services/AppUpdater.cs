@@ -12,7 +12,6 @@ public readonly record struct UpdateDownloadProgress(long Received, long Total);
 
 internal sealed class AppPackageDownloader(NativeHttpClients clients, TimeProvider timeProvider)
 {
-    private const long MaximumPackageBytes = 64L * 1024 * 1024;
     private static readonly TimeSpan SourceTimeout = TimeSpan.FromMinutes(3);
     private readonly NativeHttpClients _clients = clients ?? throw new ArgumentNullException(nameof(clients));
     private readonly TimeProvider _timeProvider = timeProvider ?? throw new ArgumentNullException(nameof(timeProvider));
@@ -36,7 +35,7 @@ internal sealed class AppPackageDownloader(NativeHttpClients clients, TimeProvid
                 package, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var declared = response.Content.Headers.ContentLength;
-            var limit = Math.Min(expected?.Bytes ?? MaximumPackageBytes, MaximumPackageBytes);
+            var limit = Math.Min(expected?.Bytes ?? AppUpdate.MaxPackageBytes, AppUpdate.MaxPackageBytes);
             if (response.StatusCode != System.Net.HttpStatusCode.OK ||
                 declared > limit || expected is not null && declared is not null && declared != expected.Bytes)
                 return false;
@@ -92,7 +91,7 @@ public sealed class AppUpdater
 
     public static string? ManifestPlatform => OperatingSystem.IsWindows()
         ? AppUpdate.WindowsPlatform(RuntimeInformation.ProcessArchitecture)
-        : OperatingSystem.IsAndroid() ? "android" : null;
+        : OperatingSystem.IsAndroid() ? UpdatePlatforms.Android : null;
 
     public async Task<AppUpdateResult> DownloadAndInstallAsync(
         IEnumerable<Uri> configSources,
@@ -110,7 +109,7 @@ public sealed class AppUpdater
                 : AppUpdateResult.Failed;
         }
         if (!CanRequestInstall()) return AppUpdateResult.PermissionNeeded;
-        var package = await FindPackageAsync(sources, trust, "android", cancellationToken);
+        var package = await FindPackageAsync(sources, trust, UpdatePlatforms.Android, cancellationToken);
         var directory = Path.Join(FileSystem.CacheDirectory, "updates");
         Directory.CreateDirectory(directory);
         var path = Path.Join(directory, "valvonix-connect.apk");

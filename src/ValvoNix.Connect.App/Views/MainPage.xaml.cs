@@ -34,9 +34,9 @@ public partial class MainPage : ContentPage, IDisposable
     private static readonly string NoticePlatform = NoticePlatformName();
     private static string NoticePlatformName()
     {
-        if (OperatingSystem.IsAndroid()) return "android";
-        if (OperatingSystem.IsWindows()) return "windows";
-        return OperatingSystem.IsMacCatalyst() ? "macos" : "ios";
+        if (OperatingSystem.IsAndroid()) return AppNotices.Android;
+        if (OperatingSystem.IsWindows()) return AppNotices.Windows;
+        return OperatingSystem.IsMacCatalyst() ? AppNotices.MacOs : AppNotices.Ios;
     }
     private static readonly CompositeFormat AboutFormat = CompositeFormat.Parse(AppStrings.AboutAppFormat);
     private static readonly CompositeFormat ReportOnlinePrivacyFormat =
@@ -853,7 +853,7 @@ public partial class MainPage : ContentPage, IDisposable
             if (file is null) return;
             cancellationToken.ThrowIfCancellationRequested();
             await using var stream = await file.OpenReadAsync();
-            var bytes = new byte[256 * 1024 + 1];
+            var bytes = new byte[RecoveryImporter.MaxBundleBytes + 1];
             var count = await stream.ReadAtLeastAsync(bytes, bytes.Length, throwOnEndOfStream: false,
                 cancellationToken);
             var result = await _resolver.ImportRecoveryAsync(bytes.AsMemory(0, count), cancellationToken);

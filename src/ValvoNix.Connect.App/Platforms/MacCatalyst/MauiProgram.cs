@@ -85,7 +85,7 @@ public static class MauiProgram
             services.GetRequiredService<TimeProvider>(),
             SupportReportEndpoint.Parse(typeof(MauiProgram).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), inherit: false)
                 .OfType<System.Reflection.AssemblyMetadataAttribute>()
-                .FirstOrDefault(attribute => attribute.Key == "ValvoNix.Connect.SupportReportEndpoint")?.Value)));
+                .FirstOrDefault(attribute => attribute.Key == SupportReportEndpoint.MetadataKey)?.Value)));
         builder.Services.AddTransient<MainPage>();
         return builder.Build();
     }

@@ -1,7 +1,7 @@
 namespace ValvoNix.Connect.Core.Auth;
 
 /// <summary>
-/// One named authorization-server configuration — 입력 §3.3.10.
+/// One named authorization-server configuration.
 /// </summary>
 /// <remarks>
 /// Client ID는 비밀이 아니다: validate 전용 configuration도 같은 Client ID로

@@ -28,7 +28,7 @@ public static class ShellViewState
            decision.Status != ResolverStatus.Suspect;
 
     /// The destination is hidden by a same-id placeholder rather than by a second
-    /// layout tree (ADR-056). The renderer is also hidden while there is no decision
+    /// layout tree. The renderer is also hidden while there is no decision
     /// or while the resolver is blocked or offline.
     public static ShellLayout Layout(ResolverDecision? decision, long? failedAtGeneration, bool rendererBlocked)
         => new(

@@ -16,7 +16,7 @@ public sealed class EndpointCircuitBreaker(TimeProvider timeProvider,Random? ran
     {
         ProbeOutcome.Healthy=>FailureDecision.Healthy,
         ProbeOutcome.Cancelled=>FailureDecision.NoFailover,
-        // TLS is authentic negative evidence: only THIS origin leaves candidacy (FR-9/FR-29, INV-18).
+        // TLS is authentic negative evidence: only THIS origin leaves candidacy.
         ProbeOutcome.TlsFailure=>FailureDecision.Quarantine,
         ProbeOutcome.RateLimited=>FailureDecision.BackOff,
         ProbeOutcome.Timeout or ProbeOutcome.NetworkError or ProbeOutcome.Redirected or ProbeOutcome.ServerError

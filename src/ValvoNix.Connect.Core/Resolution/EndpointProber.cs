@@ -11,7 +11,7 @@ using ValvoNix.Connect.Contracts.Config;
 using ValvoNix.Connect.Contracts.Errors;
 
 /// <summary>Turns one response into non-sensitive candidate evidence.</summary>
-/// <remarks>Timeout, cancellation, transport errors, TLS failures, HTTP status, content type, size, JSON shape and health-body evidence remain distinct (FR-9, FR-10).</remarks>
+/// <remarks>Timeout, cancellation, transport errors, TLS failures, HTTP status, content type, size, JSON shape and health-body evidence remain distinct.</remarks>
 public sealed class EndpointProber(IEndpointProbe probe, TimeProvider timeProvider, string appId, int supportedSchemaVersion, int supportedApiContractVersion, Action<ResolverDiagnostic>? diagnostics = null, Action<string, ProbeOutcome>? probeObserved = null, Func<string, CancellationToken, Task<IReadOnlyList<IPAddress>>>? resolveHost = null)
 {
     private readonly IEndpointProbe _probe=probe??throw new ArgumentNullException(nameof(probe));

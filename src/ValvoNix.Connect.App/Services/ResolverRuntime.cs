@@ -136,7 +136,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
         RefreshNetwork();
         _host?.ReportPageFailure(endpoint, decision);
     }
-    /// <summary>Whether the network is reachable now (ADR-0006 §4).</summary>
+    /// <summary>Whether the network is reachable now.</summary>
     public bool IsNetworkAvailable => Volatile.Read(ref _networkAvailable);
     public event EventHandler? NetworkAvailabilityChanged;
     public void NetworkChanged(bool available)
@@ -157,7 +157,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
     /// <summary>The network monitor saw the condition improve: the backoff timer
     /// yields and the runner re-probes now.</summary>
     public void Retry() => _host?.Post(ResolverEvent.Resumed());
-    /// <summary>Relaunch after ADR-0008 §6: resets the corrupt trust files once, so the
+    /// <summary>Relaunch: resets the corrupt trust files once, so the
     /// resolver starts again from the factory layer, whose records every launch already
     /// adopts and pins. Exchanged with the runner so the reset cannot interleave with a
     /// write it would then re-establish from memory.</summary>
@@ -196,7 +196,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
 
     /// <summary>The same exchange, but an operation arriving before the lifecycle
     /// rearms waits for it: foreground stop and restart may order around the task,
-    /// yet neither observes the other's browser state (ADR-0005).</summary>
+    /// yet neither observes the other's browser state.</summary>
     internal Task<T> RunOwnedWhenStartedAsync<T>(
         Func<CancellationToken, Task<T>> operation,
         CancellationToken cancellationToken = default) =>
@@ -287,7 +287,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
     {
         try { await previous.ConfigureAwait(false); await host.RunAsync(foreground.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
-        // ADR-0008 §12 / ADR-0011 §11.2: the one place an unexpected fault is known.
+        // The one place an unexpected fault is known.
         catch (Exception) { LogResolverStopped(_logger); }
     }
 
@@ -295,7 +295,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
         "The user reset a corrupt trust state; the resolver restarts from factory data (ADR-0008 §6).")]
     private static partial void LogTrustReset(ILogger logger);
 
-    // The full cause alone never leaves the device (ADR-0016): production log
+    // The full cause alone never leaves the device: production log
     // stores are redacted, debug forwarding is the local-development exception.
     [LoggerMessage(EventId = 2, Level = LogLevel.Warning, Message =
         "Resolver operation {Operation}: {Kind}, failure {Failure}, endpoint {EndpointId}, probe {Probe}.")]
@@ -330,7 +330,7 @@ public sealed partial class ResolverRuntime : IDisposable, IAsyncDisposable
             diagnostic.EndpointId, diagnostic.Probe);
     }
 
-    /// <summary>Records one realized load failure (ADR-0016 §11.3): the bounded
+    /// <summary>Records one realized load failure: the bounded
     /// ring the Diagnostics dialog replays, the per-platform log line, and the
     /// one reachability projection — coalesced by fingerprint so a tight wedge
     /// is one entry with a repeat count, not a hundred.</summary>
